@@ -1,0 +1,11 @@
+using TorreNex.Host.Catalog;
+
+namespace TorreNex.Host.Music;
+
+/// <summary>Online-only search, with each result checked against the local library.</summary>
+public interface IOnlineSongSearch
+{
+    /// <summary>Searches the online catalogue for songs matching <paramref name="term"/>, returning one
+    /// candidate per result.</summary>
+    Task<IReadOnlyList<CatalogTrack>> SearchSongsAsync(string term, int limit, CancellationToken ct);
+}
