@@ -95,7 +95,7 @@ class Program
             sp.GetRequiredService<IOptions<ServiceClientOptions>>(),
             new HttpClient { Timeout = TimeSpan.FromSeconds(15) },
             sp.GetRequiredService<ILogger<SpotifyAuth>>(),
-            isDevContext: () => sp.GetRequiredService<TorreNex.Host.Account.AccountService>().GetStatus().SignedIn));
+            accountSignedIn: () => sp.GetRequiredService<TorreNex.Host.Account.AccountService>().GetStatus().SignedIn));
         builder.Services.AddSingleton<MusicProxy>(sp => new MusicProxy(
             // Pooled connections are recycled so a dead connection doesn't linger.
             new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(10) })

@@ -1,5 +1,4 @@
 using System.Net;
-using TorreNex.Api;
 using Microsoft.Extensions.Logging;
 
 namespace TorreNex.Host.Account;

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TorreNex.Api;
 
 namespace TorreNex.Host.Account;
 

@@ -64,3 +64,8 @@ public sealed record LibraryAdd(
 /// artist.
 /// </summary>
 public sealed record LibraryAddResult(bool Added, long ArtistId, bool NewArtist);
+
+/// <summary>
+/// One row of the play history, newest first in the history view; Auto marks an autoplay pick.
+/// </summary>
+public sealed record HistoryEntry(long Id, CatalogTrack Track, bool Auto, string AddedBy, DateTimeOffset PlayedUtc);

@@ -152,6 +152,14 @@ public static class LibrarySearch
         return words.All(w => WordIn(w, textWords, typosOk));
     }
 
+    // With matchAnyWord, any one query word found in the texts is enough
+    // (a spoken artist may name more or less than the credit does);
+    // without it, every word must be there, as above. No typos either way.
+    public static bool MatchesAll(string[] words, bool matchAnyWord, IReadOnlyList<string?> texts) =>
+        matchAnyWord
+            ? words.Any(w => MatchesAll([w], typosOk: false, [.. texts]))
+            : MatchesAll(words, typosOk: false, [.. texts]);
+
     // Exact name, then the name leading with the query words, then every
     // word prefix-matching a word of the name in any order, then close
     // matches as a last resort; 0 when nothing is found.

@@ -132,7 +132,7 @@ public static class PartyEndpoints
     }
 
     /// <summary>The remote's own Party Mode flag, behind its PIN/token auth.</summary>
-    internal static void MapAdminParty(RouteGroupBuilder remote)
+    internal static void MapAdminParty(this RouteGroupBuilder remote)
     {
         remote.MapGet("/party", (PartyModeService party) => new { on = party.On });
 

@@ -51,27 +51,7 @@ public static class RemoteEndpoints
         {
             // The token is only present when the outcome is Paired.
             var (outcome, token) = r.Pair(req.Code, req.Name);
-            return outcome switch
-            {
-                // The token is returned exactly once; the phone keeps it.
-                RemoteService.PairOutcome.Paired => Results.Ok(new { token }),
-                RemoteService.PairOutcome.TooManyDevices => Results.Json(new
-                {
-                    error = $"This jukebox already has {10} phones paired. " +
-                            "Remove one in Settings → Admin Remote.",
-                }, statusCode: StatusCodes.Status409Conflict),
-                RemoteService.PairOutcome.Disabled => Results.Json(new
-                {
-                    error = "The Admin Remote is a torreNex Pro feature.",
-                }, statusCode: StatusCodes.Status403Forbidden),
-                // Deliberately one message for a wrong code, an expired one, and nothing open:
-                // the endpoint shouldn't tell a stranger which of those it is.
-                _ => Results.Json(new
-                {
-                    error = "That pairing code has expired. Tap “Pair a phone or tablet” on " +
-                            "the jukebox and scan the new code.",
-                }, statusCode: StatusCodes.Status401Unauthorized),
-            };
+            return PairAnswer(outcome, token);
         });
 
         // The filter covers every endpoint mapped on this group or on groups nested inside it,
@@ -213,6 +193,29 @@ public static class RemoteEndpoints
         remote.MapGet("/spiral", (HostSettings settings, IEntitlements entitlements) =>
             Spiral.SpiralEndpoints.State(settings, entitlements));
     }
+
+    /// <summary>The answer to a pairing attempt; the panel's own pairing shares it.</summary>
+    internal static IResult PairAnswer(RemoteService.PairOutcome outcome, string? token) => outcome switch
+    {
+        // The token is returned exactly once; the phone keeps it.
+        RemoteService.PairOutcome.Paired => Results.Ok(new { token }),
+        RemoteService.PairOutcome.TooManyDevices => Results.Json(new
+        {
+            error = $"This jukebox already has {10} phones paired. " +
+                    "Remove one in Settings → Admin Remote.",
+        }, statusCode: StatusCodes.Status409Conflict),
+        RemoteService.PairOutcome.Disabled => Results.Json(new
+        {
+            error = "The Admin Remote is a torreNex Pro feature.",
+        }, statusCode: StatusCodes.Status403Forbidden),
+        // Deliberately one message for a wrong code, an expired one, and nothing open:
+        // the endpoint shouldn't tell a stranger which of those it is.
+        _ => Results.Json(new
+        {
+            error = "That pairing code has expired. Tap “Pair a phone or tablet” on " +
+                    "the jukebox and scan the new code.",
+        }, statusCode: StatusCodes.Status401Unauthorized),
+    };
 
     private static object AdminView(RemoteService r, GuestService g)
     {

@@ -42,7 +42,7 @@ public static class AppearanceEndpoints
     public static void MapAppearanceEndpoints(this WebApplication app)
     {
         const int MaxBytes = 16 * 1024;
-        var group = LocalOrScreen(app.MapGroup("/api/appearance"));
+        var group = app.MapGroup("/api/appearance").LocalOrScreen();
 
         // With nothing saved, an empty object is returned so clients can always parse the reply as
         // an object.

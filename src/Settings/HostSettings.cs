@@ -306,3 +306,6 @@ public sealed partial class HostSettings
         public bool VoiceEnabled { get; init; } = VoiceEnabled;
     }
 }
+
+/// <summary>The body of POST /api/settings/spotify-client: blank or null clears the Client ID.</summary>
+public sealed record SpotifyClientRequest(string? ClientId);

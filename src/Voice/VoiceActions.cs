@@ -145,13 +145,13 @@ public sealed class VoiceActions(PlayerService player, CatalogStore store, IOnli
     private VoiceResult PlayTrack(CatalogTrack track, PlayerArtist artist, bool queue)
     {
         var result = player.AddExternal(track, artist, AddedBy,
-            queue ? PlayerService.AddMode.Append : PlayerService.AddMode.Now);
+            queue ? PlayerService.AddMode.End : PlayerService.AddMode.Now);
 
         // Name the artist too. "Playing Hey Jude" leaves somebody asking which Hey Jude.
         var said = $"{SpokenTitle(track.Title)} by {(artist.Id > 0 ? artist.Name : LeadArtist(track.Artist))}";
         // The player decides whether the track started or went to the queue, so the reply follows
         // its answer rather than the queue flag.
-        return new VoiceResult(true, result == PlayerService.AddResult.Added ? $"Playing {said}." : $"Added {said} to the queue.");
+        return new VoiceResult(true, result == PlayerService.AddResult.Started ? $"Playing {said}." : $"Added {said} to the queue.");
     }
 
     private VoiceResult PlayArtist(CatalogArtist artist, bool queue)
@@ -274,7 +274,7 @@ public sealed class VoiceActions(PlayerService player, CatalogStore store, IOnli
         // Only switching on is gated; switching off always succeeds.
         if (on && !player.Snapshot().AutoplayAllowed)
             return new VoiceResult(false, "Autoplay is a torreNex Pro feature.");
-        player.SetAutoplay(on);
+        player.SetAutoplay(on, null);
         return new VoiceResult(true, on ? "Autoplay is on." : "Autoplay is off.");
     }
 
@@ -318,3 +318,6 @@ public sealed class VoiceActions(PlayerService player, CatalogStore store, IOnli
             ? (int)Math.Round(d)
             : null;
 }
+
+/// <summary>Whether a voice command worked, and the sentence to speak back.</summary>
+public sealed record VoiceResult(bool Ok, string Say);
