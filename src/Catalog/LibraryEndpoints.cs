@@ -163,12 +163,13 @@ public static class LibraryEndpoints
     internal static IResult AddToLibrary(LibraryAddRequest r, CatalogStore store)
     {
         var track = ToTrack(r.Track);
-        // Artist name and genre must be non-blank, but source ID and image may be empty or null
-        // after clipping.
+        // Artist name and genre must be non-blank, but source ID and image may be blank, and go on
+        // as none: a blank source ID would otherwise match every card saved without one, and a new
+        // card without a picture borrows the track's artwork.
         if (track is null || string.IsNullOrWhiteSpace(r.ArtistName) || string.IsNullOrWhiteSpace(r.Genre))
             return Results.BadRequest(new { error = "Incomplete song details." });
         var result = store.AddToLibrary(new LibraryAdd(track, Clip(r.ArtistName, 300),
-            Clip(r.ArtistSourceId, 100), Clip(r.ArtistImageUrl, 1000), Clip(r.Genre, 60)));
+            NullIfEmpty(Clip(r.ArtistSourceId, 100)), NullIfEmpty(Clip(r.ArtistImageUrl, 1000)), Clip(r.Genre, 60)));
         // Saving the same song twice still returns 200; "added" tells the caller whether anything
         // new was stored.
         return Results.Ok(new { added = result.Added, artistId = result.ArtistId, newArtist = result.NewArtist });
@@ -258,4 +259,6 @@ public static class LibraryEndpoints
     /// </summary>
     private static string? Clip(string? s, int max) => s?.Trim() is { } t
         ? (t.Length <= max ? t : t[..max]) : null;
+
+    private static string? NullIfEmpty(string? s) => string.IsNullOrEmpty(s) ? null : s;
 }

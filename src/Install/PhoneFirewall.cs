@@ -87,6 +87,11 @@ public static class PhoneFirewall
     /// <summary>Prompt for the firewall allow rule (UAC elevated) for phone access. True if it was added.</summary>
     public static async Task<bool> AllowAsync(int port)
     {
+        // netsh is Windows' own; elsewhere there is no firewall rule to add.
+        if (!OperatingSystem.IsWindows())
+        {
+            return false;
+        }
         // runas with shell execute raises the UAC prompt; declining it throws Win32Exception,
         // reported as false.
         var si = new ProcessStartInfo("netsh")
