@@ -78,6 +78,19 @@ internal sealed class Jukebox : IDisposable
             artistName = artist, artistSourceId = "", artistImageUrl = "", genre,
         });
 
+    /// <summary>The account service: the stand-in that stubs/with-stand-ins.sh starts.</summary>
+    public static Uri AccountService => new(Environment.GetEnvironmentVariable("TorreNexApi__BaseUrl")
+        ?? throw new InvalidOperationException("Run the tests through stubs/with-stand-ins.sh."));
+
+    /// <summary>Signs in with the code the account service "sent" to its outbox.</summary>
+    public async Task SignIn(string email)
+    {
+        (await Post("/api/account/login", new { email })).EnsureSuccessStatusCode();
+        using var service = new HttpClient { BaseAddress = AccountService };
+        var mail = JsonNode.Parse(await service.GetStringAsync("outbox?email=" + Uri.EscapeDataString(email)))!.AsArray();
+        (await Post("/api/account/verify", new { code = mail[^1]!["code"]!.GetValue<string>() })).EnsureSuccessStatusCode();
+    }
+
     private void Set(string key, string value)
     {
         var name = key.Replace(":", "__");

@@ -1,0 +1,76 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+
+namespace TorreNex.Host.Tests;
+
+public class AccountTests
+{
+    [Fact]
+    public async Task Signing_in_by_code_gives_a_free_account_that_billing_cannot_make_paid()
+    {
+        using var jukebox = new Jukebox();
+        Assert.Equal(HttpStatusCode.BadRequest, (await jukebox.Post("/api/account/verify", new { code = "123456" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await jukebox.Post("/api/account/login", new { email = " " })).StatusCode);
+        var pending = await (await jukebox.Post("/api/account/login", new { email = "bar@example.com" })).Content.ReadFromJsonAsync<JsonNode>();
+        Assert.Equal("bar@example.com", pending!["pendingEmail"]!.GetValue<string>());
+        var wrong = await jukebox.Post("/api/account/verify", new { code = "000000x" });
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        Assert.False((await jukebox.Json("/api/account"))["signedIn"]!.GetValue<bool>());
+        await jukebox.Post("/api/account/cancel");
+        Assert.Null((await jukebox.Json("/api/account"))["pendingEmail"]);
+
+        await jukebox.SignIn("bar@example.com");
+        var status = await jukebox.Json("/api/account");
+        Assert.Equal((true, "bar@example.com", "free"), (status["signedIn"]!.GetValue<bool>(),
+            status["email"]!.GetValue<string>(), status["plan"]!.GetValue<string>()));
+        Assert.Empty(status["features"]!.AsArray());
+
+        // The account service refuses the licence: the plan stays free.
+        var refreshed = await jukebox.Post("/api/account/licence/refresh");
+        Assert.Equal(HttpStatusCode.OK, refreshed.StatusCode);
+        Assert.Equal("free", (await refreshed.Content.ReadFromJsonAsync<JsonNode>())!["plan"]!.GetValue<string>());
+
+        var plans = (await jukebox.Json("/api/account/plans")).AsArray();
+        Assert.Equal(["monthly", "yearly"], plans.Select(p => p!["plan"]!.GetValue<string>()).Order());
+        var checkout = await (await jukebox.Post("/api/account/checkout", new { plan = "yearly" })).Content.ReadFromJsonAsync<JsonNode>();
+        var page = await new HttpClient().GetStringAsync(checkout!["url"]!.GetValue<string>());
+        Assert.Contains("yearly", page);
+        Assert.StartsWith("http://127.0.0.1:", (await (await jukebox.Post("/api/account/portal")).Content.ReadFromJsonAsync<JsonNode>())!["url"]!.GetValue<string>());
+        Assert.Equal("free", (await jukebox.Json("/api/account"))["plan"]!.GetValue<string>());
+
+        await jukebox.Post("/api/account/logout");
+        Assert.False((await jukebox.Json("/api/account"))["signedIn"]!.GetValue<bool>());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await jukebox.Kiosk.GetAsync("/api/account/plans")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_sign_in_is_kept_encrypted_across_restarts()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        using (var jukebox = new Jukebox(data))
+            await jukebox.SignIn("kept@example.com");
+        Assert.DoesNotContain("kept@example.com", File.ReadAllText(Path.Combine(data, "account.bin")));
+
+        using var restarted = new Jukebox(data);
+        Assert.Equal("kept@example.com", (await restarted.Json("/api/account"))["email"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task The_licence_worker_asks_again_for_a_licence_it_never_got()
+    {
+        using var jukebox = new Jukebox();
+        await jukebox.SignIn("worker@example.com");
+        var account = jukebox.Get<Account.AccountService>();
+        var asked = new TaskCompletionSource();
+        account.Changed += () => asked.TrySetResult();
+        // The account service refused the licence at sign-in, so none was ever fetched: stale.
+        Assert.True(account.LicenceIsStale(TimeSpan.FromHours(24)));
+
+        using var worker = new Account.LicenceRefreshWorker(account);
+        await worker.StartAsync(default);
+        await asked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await worker.StopAsync(default);
+        Assert.Equal("free", account.GetStatus().Plan);
+    }
+}
