@@ -26,13 +26,17 @@ public static class ScreenAccess
             ? await next(ctx)
             : Results.Json(new { error = "Only the jukebox itself can do that." }, statusCode: StatusCodes.Status403Forbidden));
 
+    /// <summary>A paired screen, as the guards see it: not a phone, so the remote's own device
+    /// routes (/me, /forget) don't take it for one.</summary>
+    public sealed record PairedScreen(string Id, string Name);
+
     /// <summary>The paired screen behind this request, or null. Screens pair through the remote's
     /// pairing, so they only count while the remote is enabled.</summary>
     public static object? Screen(HttpContext http)
     {
         if (http.Request.Cookies[CookieName] is not { Length: > 0 } token) return null;
         var remote = http.RequestServices.GetRequiredService<RemoteService>();
-        return remote.Enabled ? remote.Authenticate(token) : null;
+        return remote.Enabled && remote.Authenticate(token) is { } device ? new PairedScreen(device.Id, device.Name) : null;
     }
 
     /// <summary>A request from this PC; a missing address is refused.</summary>
