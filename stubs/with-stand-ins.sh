@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the internet, for one command: builds and starts stubs/StandIns (the account service,
-# Apple Music and Spotify behind a CONNECT tunnel, the Spiral panel on 8088), points the command at
-# them, runs it, stops them and exits with the command's exit code.
+# Apple Music and Spotify's token endpoint behind a CONNECT tunnel, the Spiral panel on 8088), points
+# the command at them, runs it, stops them and exits with the command's exit code.
 #   bash stubs/with-stand-ins.sh <command...>
 # Ports: STANDINS_ACCOUNT_PORT (5071), STANDINS_TUNNEL_PORT (5072), STANDINS_SPIRAL_PORT (8088).
 set -u

@@ -63,7 +63,8 @@ public sealed class AppleTokenService
         try
         {
             var now = _clock.GetUtcNow();
-            if (_cached is { } cached && cached.Expires - now > RenewBefore) return cached.Token;
+            // A token the account service gave is handed out only while still signed in.
+            if (_cached is { } cached && cached.Expires - now > RenewBefore && Available) return cached.Token;
             _cached = HasKey ? Mint(now) : await FetchAsync(ct);
             return _cached.Value.Token;
         }

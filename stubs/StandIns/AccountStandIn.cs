@@ -1,10 +1,12 @@
 // Stand-in for the torreNex account service (routes under api/cv2/): sign-in by a code "sent" to an
 // outbox it serves at GET /outbox?email=, access and refresh tokens per session, the licence (always
 // refused: nothing here issues one, so Pro stays locked), billing pages that take no payment, and
-// Apple developer-token minting. Errors are { "message": ... }.
+// Apple developer-token minting. Errors are { "message": ... }. The accounts it knows and the sessions
+// outlive a run, in <user's data folder>/torreNex-stand-ins/accounts.json; codes, outbox and pages don't.
 using System.Buffers.Text;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace TorreNex.StandIns;
 
@@ -21,7 +23,7 @@ public sealed class Session
 }
 
 /// <summary>The account service's state: codes sent, accounts seen, live sessions and billing pages.</summary>
-public sealed class Accounts(ILogger<Accounts> log)
+public sealed class Accounts
 {
     private static readonly TimeSpan AccessLife = TimeSpan.FromMinutes(15);
     private static readonly TimeSpan RefreshLife = TimeSpan.FromDays(30);
@@ -32,10 +34,32 @@ public sealed class Accounts(ILogger<Accounts> log)
     private readonly HashSet<string> _known = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<Session> _sessions = [];
     private readonly Dictionary<string, Page> _pages = [];
+    private readonly ILogger<Accounts> _log;
+    private readonly string _file = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+        "torreNex-stand-ins", "accounts.json");
     private long _lastSession;
 
     public sealed record Mail(string To, string Via, string Code, DateTimeOffset SentUtc);
     public sealed record Page(string Email, string Kind, string? Plan);
+    private sealed record Saved(List<string> Known, List<Session> Sessions);
+
+    public Accounts(ILogger<Accounts> log)
+    {
+        _log = log;
+        if (!File.Exists(_file)) return;
+        var saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(_file))!;
+        _known.UnionWith(saved.Known);
+        _sessions.AddRange(saved.Sessions.Where(s => s.RefreshExpires > DateTimeOffset.UtcNow));
+        _lastSession = saved.Sessions.Select(s => s.Id).DefaultIfEmpty().Max();
+    }
+
+    /// <summary>Writes the accounts and sessions; called under the lock after each change.</summary>
+    private void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
+        File.WriteAllText(_file, JsonSerializer.Serialize(new Saved([.. _known], _sessions)));
+    }
 
     /// <summary>Makes a 6-digit code, the only live one for that email, and "sends" it.</summary>
     public void SendCode(string email, string via)
@@ -46,7 +70,7 @@ public sealed class Accounts(ILogger<Accounts> log)
             _codes[email] = code;
             _outbox.Add(new Mail(email, via, code, DateTimeOffset.UtcNow));
         }
-        log.LogInformation("Login code for {Email} (by {Via}): {Code}", email, via, code);
+        _log.LogInformation("Login code for {Email} (by {Via}): {Code}", email, via, code);
     }
 
     public IReadOnlyList<Mail> Outbox(string? email)
@@ -63,7 +87,9 @@ public sealed class Accounts(ILogger<Accounts> log)
             _codes.Remove(email);
             var session = new Session { Id = ++_lastSession, Email = email, Device = device is { Length: > 0 } ? device : "a device" };
             _sessions.Add(Renew(session));
-            return Tokens(session, isNew: _known.Add(email));
+            var tokens = Tokens(session, isNew: _known.Add(email));
+            Save();
+            return tokens;
         }
     }
 
@@ -71,13 +97,22 @@ public sealed class Accounts(ILogger<Accounts> log)
     public object? Refresh(string refresh)
     {
         lock (_gate)
-            return _sessions.FirstOrDefault(s => s.Refresh == refresh && s.RefreshExpires > DateTimeOffset.UtcNow) is { } session
-                ? Tokens(Renew(session), isNew: false) : null;
+        {
+            if (_sessions.FirstOrDefault(s => s.Refresh == refresh && s.RefreshExpires > DateTimeOffset.UtcNow) is not { } session)
+                return null;
+            var tokens = Tokens(Renew(session), isNew: false);
+            Save();
+            return tokens;
+        }
     }
 
     public void End(Session session)
     {
-        lock (_gate) _sessions.Remove(session);
+        lock (_gate)
+        {
+            _sessions.Remove(session);
+            Save();
+        }
     }
 
     /// <summary>The session whose live access token the request carries as its bearer, if any.</summary>
@@ -152,6 +187,7 @@ public static class AccountEndpoints
         api.MapPost("/auth/login", (LoginRequest? r) =>
         {
             if (r?.Email?.Trim() is not { Length: > 0 } email) return Error("Enter your email address.", 400);
+            if (!email.Contains('@')) return Error("That isn't an email address. Check it and try again.", 400);
             accounts.SendCode(email, r.Via == "sms" ? "sms" : "email");
             return Results.NoContent();
         });

@@ -1,20 +1,18 @@
-// Stand-in for the Apple Music catalogue API (api.music.apple.com/v1/catalog/...), the Spotify web
-// API (api.spotify.com/v1/search, /v1/tracks/{id}) and Spotify's token endpoint
-// (accounts.spotify.com/api/token), reached through the tunnel. Answers come from catalog.json:
-// searches match every word of the term against title and artist, ignoring case.
+// Stand-in for the Apple Music catalogue API (api.music.apple.com/v1/catalog/...) and Spotify's token
+// endpoint (accounts.spotify.com/api/token), reached through the tunnel. Apple's answers come from
+// catalog.json: searches match every word of the term against title and artist, ignoring case.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace TorreNex.StandIns;
 
 /// <summary>The data in catalog.json.</summary>
-public sealed record Catalog(Catalog.AppleData Apple, List<Catalog.SpotifyTrack> Spotify)
+public sealed record Catalog(Catalog.AppleData Apple)
 {
     public sealed record AppleData(List<AppleItem> Songs, List<AppleItem> MusicVideos, List<AppleArtist> Artists);
     /// <summary>A song or video. Replaces names the retired ids it is the re-issue of; being no entry's id, they answer 404.</summary>
     public sealed record AppleItem(string Id, string Name, string Artist, string? Album, string Artwork, bool Playable, List<string>? Replaces);
     public sealed record AppleArtist(string Id, string Name, string Artwork);
-    public sealed record SpotifyTrack(string Id, string Name, List<string> Artists, string Album, string Image);
 
     public static Catalog Load(string path) => JsonSerializer.Deserialize<Catalog>(File.ReadAllText(path),
         new JsonSerializerOptions(JsonSerializerDefaults.Web) { ReadCommentHandling = JsonCommentHandling.Skip })
@@ -33,7 +31,7 @@ public sealed record Catalog(Catalog.AppleData Apple, List<Catalog.SpotifyTrack>
             .Where(w => w.Length > 0).ToArray();
 }
 
-/// <summary>Maps the Apple Music, Spotify and Spotify accounts routes.</summary>
+/// <summary>Maps the Apple Music and Spotify accounts routes.</summary>
 public static class CatalogEndpoints
 {
     public static RouteGroupBuilder MapAppleStandIn(this WebApplication app)
@@ -80,37 +78,6 @@ public static class CatalogEndpoints
                         .Select(i => Item(i, storefront, type)) }));
         }
         return catalog;
-    }
-
-    public static RouteGroupBuilder MapSpotifyStandIn(this WebApplication app)
-    {
-        var tracks = app.Services.GetRequiredService<Catalog>().Spotify;
-        var api = app.MapGroup("/v1").AddEndpointFilter(async (c, next) =>
-            HasBearer(c.HttpContext) ? await next(c) : SpotifyError(401, "No token provided"));
-
-        api.MapGet("/search", (string? q, string? type, int? limit, HttpContext ctx) =>
-        {
-            if (string.IsNullOrWhiteSpace(q)) return SpotifyError(400, "No search query");
-            if (string.IsNullOrWhiteSpace(type)) return SpotifyError(400, "Missing parameter type");
-            if (!type.Split(',').Contains("track")) return Results.Ok(new { });
-            var found = tracks.Where(t => Catalog.Matches(q, [t.Name, .. t.Artists])).ToList();
-            var take = Math.Clamp(limit ?? 20, 1, 50);
-            return Results.Ok(new
-            {
-                tracks = new
-                {
-                    href = $"https://api.spotify.com/v1/search{ctx.Request.QueryString}",
-                    items = found.Take(take).Select(Track),
-                    limit = take,
-                    offset = 0,
-                    total = found.Count,
-                },
-            });
-        });
-        api.MapGet("/tracks/{id}", (string id) => tracks.FirstOrDefault(t => t.Id == id) is { } track
-            ? Results.Ok(Track(track))
-            : SpotifyError(404, "Non existing id"));
-        return api;
     }
 
     /// <summary>POST /api/token, refresh_token grant only: a fresh access token for any refresh token.</summary>
@@ -161,19 +128,6 @@ public static class CatalogEndpoints
         attributes = new { name = a.Name, artwork = new { url = a.Artwork, width = 2400, height = 2400 } },
     };
 
-    private static object Track(Catalog.SpotifyTrack t) => new
-    {
-        id = t.Id,
-        type = "track",
-        name = t.Name,
-        uri = $"spotify:track:{t.Id}",
-        artists = t.Artists.Select(a => new { name = a, type = "artist" }),
-        album = new { name = t.Album, images = new[] { new { url = t.Image, width = 640, height = 640 } } },
-    };
-
     private static IResult AppleError(int status, string title, string detail)
         => Results.Json(new { errors = new[] { new { status = status.ToString(), title, detail } } }, statusCode: status);
-
-    private static IResult SpotifyError(int status, string message)
-        => Results.Json(new { error = new { status, message } }, statusCode: status);
 }

@@ -1,5 +1,5 @@
 // Stand-in for the outside services the jukebox talks to: starts the account service stand-in,
-// the Apple Music and Spotify stand-ins behind the CONNECT tunnel, and the Spiral panel
+// the Apple Music and Spotify token stand-ins behind the CONNECT tunnel, and the Spiral panel
 // (http://127.0.0.1:8088/panel/), all on loopback. When everything listens it writes ca.pem and
 // then ready into STANDINS_DIR.
 using System.Net;
@@ -18,7 +18,7 @@ builder.WebHost.ConfigureKestrel(k =>
 {
     k.Listen(IPAddress.Loopback, accountPort);
     k.Listen(IPAddress.Loopback, spiralPort);
-    // The tunnel's far end: TLS as the three hosts, on a port the system picks.
+    // The tunnel's far end: TLS as the two hosts, on a port the system picks.
     k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(serverCert));
 });
 builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
@@ -31,7 +31,6 @@ builder.Services.AddSingleton<VoiceRelay>();
 var app = builder.Build();
 app.MapAccountStandIn().RequireHost($"*:{accountPort}");
 app.MapAppleStandIn().RequireHost("api.music.apple.com");
-app.MapSpotifyStandIn().RequireHost("api.spotify.com");
 app.MapSpotifyAccountsStandIn().RequireHost("accounts.spotify.com");
 var started = DateTimeOffset.UtcNow;
 app.MapGet("/panel/", () => Results.Content(

@@ -1,5 +1,5 @@
-// Stand-in for the internet path to api.music.apple.com, api.spotify.com and accounts.spotify.com:
-// a CONNECT proxy (what HTTPS_PROXY points at) that lets through only those three hosts, always to
+// Stand-in for the internet path to api.music.apple.com and accounts.spotify.com:
+// a CONNECT proxy (what HTTPS_PROXY points at) that lets through only those two hosts, always to
 // this program's own TLS listener on loopback, which holds a certificate for them signed by a CA
 // made at start (what SSL_CERT_FILE points at). It never connects anywhere else.
 using System.Net;
@@ -14,7 +14,7 @@ namespace TorreNex.StandIns;
 public sealed class Tunnel(int port, int tlsPort, ILogger log)
 {
     /// <summary>The only hosts a tunnel is opened for, always on port 443.</summary>
-    public static readonly string[] Hosts = ["api.music.apple.com", "api.spotify.com", "accounts.spotify.com"];
+    public static readonly string[] Hosts = ["api.music.apple.com", "accounts.spotify.com"];
 
     /// <summary>Starts listening at once, then accepts until stopped.</summary>
     public Task Start(CancellationToken stop)

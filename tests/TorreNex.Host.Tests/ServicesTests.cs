@@ -23,6 +23,14 @@ public class ServicesTests
             Assert.False(string.IsNullOrEmpty(token));
             Assert.Equal(token, (await jukebox.Json("/api/apple/developer-token"))["token"]!.GetValue<string>());
 
+            await jukebox.Post("/api/account/logout");
+            var signedOut = await jukebox.Kiosk.GetAsync("/api/apple/developer-token");
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, signedOut.StatusCode);
+            Assert.Contains("Sign in", (await signedOut.Content.ReadFromJsonAsync<JsonNode>())!["error"]!.GetValue<string>());
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await jukebox.Post("/api/library/repair")).StatusCode);
+            await jukebox.SignIn("apple@example.com");
+            Assert.False(string.IsNullOrEmpty((await jukebox.Json("/api/apple/developer-token"))["token"]!.GetValue<string>()));
+
             var view = await (await jukebox.Kiosk.PutAsJsonAsync("/api/apple/connection", new { inUse = true })).Content.ReadFromJsonAsync<JsonNode>();
             Assert.Equal((true, true), (view!["inUse"]!.GetValue<bool>(), view["available"]!.GetValue<bool>()));
         }
