@@ -34,23 +34,21 @@ internal sealed class Jukebox : IDisposable
     public HttpClient Kiosk { get; }
     public HttpClient Guest { get; }
     public int GuestPort { get; }
-    public string Data { get; }
 
     /// <param name="data">A folder a previous host used, to start again on its data.</param>
     /// <param name="settings">Configuration keys ("Voice:Preview") and values.</param>
-    /// <param name="kioskPort">A port of its own, or one another host is already on.</param>
     /// <param name="stranger">Served in memory instead: its requests carry no address, like a caller
     /// that isn't this PC.</param>
-    public Jukebox(string? data = null, int? kioskPort = null, bool stranger = false, params (string Key, string Value)[] settings)
+    public Jukebox(string? data = null, bool stranger = false, params (string Key, string Value)[] settings)
     {
-        Data = data ?? Directory.CreateTempSubdirectory("torrenex-data").FullName;
-        kioskPort ??= FreePort();
+        data ??= Directory.CreateTempSubdirectory("torrenex-data").FullName;
+        var kioskPort = FreePort();
         GuestPort = FreePort();
         Set("Kiosk:Port", kioskPort.ToString());
         Set("Guest:Port", GuestPort.ToString());
-        Set("Catalog:DatabasePath", Path.Combine(Data, "torrenex.db"));
-        Set("Settings:Path", Path.Combine(Data, "settings.json"));
-        Set("Account:StorePath", Path.Combine(Data, "account.bin"));
+        Set("Catalog:DatabasePath", Path.Combine(data, "torrenex.db"));
+        Set("Settings:Path", Path.Combine(data, "settings.json"));
+        Set("Account:StorePath", Path.Combine(data, "account.bin"));
         foreach (var (key, value) in settings) Set(key, value);
 
         _factory = new WebApplicationFactory<Program>();
@@ -91,6 +89,19 @@ internal sealed class Jukebox : IDisposable
         (await Post("/api/account/verify", new { code = mail[^1]!["code"]!.GetValue<string>() })).EnsureSuccessStatusCode();
     }
 
+    /// <summary>Reads every 50 ms, for up to five seconds, until done; answers the last read. What
+    /// the host does in the background (plays counted, repairs) lands a moment later.</summary>
+    public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var value = await read();
+        for (var i = 0; i < 100 && !done(value); i++)
+        {
+            await Task.Delay(50);
+            value = await read();
+        }
+        return value;
+    }
+
     private void Set(string key, string value)
     {
         var name = key.Replace(":", "__");
@@ -98,7 +109,7 @@ internal sealed class Jukebox : IDisposable
         _set.Add(name);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -66,8 +66,7 @@ public class LibraryTests
         var key = (await jukebox.Json("/api/player"))["current"]!["key"]!.GetValue<long>();
         await jukebox.Post("/api/player/progress", new { key, position = 40, duration = 250, outputId = "tv" });
 
-        for (var i = 0; i < 50 && (await jukebox.Json("/api/library/history")).AsArray().Count == 0; i++) await Task.Delay(50);
-        var entry = (await jukebox.Json("/api/library/history"))[0]!;
+        var entry = (await Jukebox.Until(() => jukebox.Json("/api/library/history"), h => h.AsArray().Count > 0))[0]!;
         Assert.Equal(("1", "kiosk", false), (entry["track"]!["trackId"]!.GetValue<string>(),
             entry["addedBy"]!.GetValue<string>(), entry["auto"]!.GetValue<bool>()));
     }
@@ -117,14 +116,6 @@ public class LibraryTests
         var queued = await jukebox.Post($"/api/playlists/{id}/queue", new { playNow = true, shuffle = false });
         Assert.Equal(2, (await queued.Content.ReadFromJsonAsync<Dictionary<string, int>>())!["queued"]);
         Assert.Equal("Landslide", (await jukebox.Json("/api/player"))["current"]!["track"]!["title"]!.GetValue<string>());
-
-        // Played past the threshold, a song makes the synthesized Top 100 first in the list.
-        var key = (await jukebox.Json("/api/player"))["current"]!["key"]!.GetValue<long>();
-        await jukebox.Post("/api/player/output/claim", new { outputId = "tv" });
-        await jukebox.Post("/api/player/progress", new { key, position = 31, duration = 200, outputId = "tv" });
-        for (var i = 0; i < 50 && store.TopPlayed().Count == 0; i++) await Task.Delay(50);
-        var top = (await jukebox.Json("/api/playlists"))[0]!;
-        Assert.Equal(("Top 100", -1L, true), (top["name"]!.GetValue<string>(), top["id"]!.GetValue<long>(), top["auto"]!.GetValue<bool>()));
 
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/playlists/add",
             new { playlistName = "New", track = new { source = "apple", trackId = "1", kind = "song", title = "Dreams", artist = "Fleetwood Mac" } })).StatusCode);

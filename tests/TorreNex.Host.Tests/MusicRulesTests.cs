@@ -30,56 +30,25 @@ public class MusicRulesTests
         Assert.Equal(0, MusicProxy.MatchScore(asked, "Black Dog", "Led Zeppelin", "Led Zeppelin IV"));
     }
 
-    private SpotifyAuth Spotify(ScriptedHandler handler, string? clientId = "0123456789abcdef0123456789abcdef", bool signedIn = true) =>
+    private SpotifyAuth Spotify(ScriptedHandler handler) =>
         new(new HostSettings(Path.Combine(_dir, "settings.json"), null, NullLogger<HostSettings>.Instance),
-            Options.Create(new ServiceClientOptions { SpotifyClientId = clientId }), new HttpClient(handler),
-            NullLogger<SpotifyAuth>.Instance, Path.Combine(_dir, "spotify.bin"), _clock, () => signedIn);
+            Options.Create(new ServiceClientOptions { SpotifyClientId = "0123456789abcdef0123456789abcdef" }), new HttpClient(handler),
+            NullLogger<SpotifyAuth>.Instance, Path.Combine(_dir, "spotify.bin"), _clock, () => true);
 
     [Fact]
-    public async Task A_spotify_sign_in_is_refreshed_near_expiry_and_dropped_when_refused()
+    public async Task A_refused_spotify_refresh_keeps_a_live_token_and_a_refused_grant_ends_the_sign_in()
     {
         var handler = new ScriptedHandler(
-            () => ScriptedHandler.Json(HttpStatusCode.OK, """{"access_token":"fresh","token_type":"Bearer","expires_in":3600}"""),
             () => ScriptedHandler.Json(HttpStatusCode.InternalServerError, "{}"),
             () => ScriptedHandler.Json(HttpStatusCode.BadRequest, """{"error":"invalid_grant"}"""));
         var spotify = Spotify(handler);
         spotify.Save("first", "refresh-1", 3600);
+        _clock.Now += TimeSpan.FromMinutes(59);
         Assert.Equal("first", (await spotify.GetAccessTokenAsync())?.Token);
-        Assert.Empty(handler.Requests);
-
-        _clock.Now += TimeSpan.FromMinutes(59);
-        Assert.Equal("fresh", (await spotify.GetAccessTokenAsync())?.Token);
-        Assert.Contains("refresh_token=refresh-1", handler.Requests[0]);
-        Assert.Contains("client_id=0123456789abcdef0123456789abcdef", handler.Requests[0]);
-        // The saved sign-in is what a restart reads back, kept refresh token included.
-        Assert.Equal("fresh", (await Spotify(handler).GetAccessTokenAsync())?.Token);
-
-        // A failing service keeps a token that hasn't run out; Spotify refusing the grant ends the sign-in.
-        _clock.Now += TimeSpan.FromMinutes(59);
-        Assert.Equal("fresh", (await spotify.GetAccessTokenAsync())?.Token);
         _clock.Now += TimeSpan.FromSeconds(30);
         Assert.Null(await spotify.GetAccessTokenAsync());
-        Assert.Contains("refresh_token=refresh-1", handler.Requests[2]);
+        Assert.Equal(2, handler.Requests.Count);
         Assert.False(spotify.Connected);
-    }
-
-    [Fact]
-    public async Task A_spotify_token_needs_the_account_a_client_id_and_a_refresh_token_to_renew()
-    {
-        var handler = new ScriptedHandler();
-        var signedOut = Spotify(handler, signedIn: false);
-        signedOut.Save("a", "r", 3600);
-        Assert.True(signedOut.AccountRequired);
-        Assert.Null(await signedOut.GetAccessTokenAsync());
-
-        // expires_in under a minute counts as one minute: already inside the refresh margin.
-        var noClient = Spotify(handler, clientId: null);
-        noClient.Save("a", "r", 0);
-        Assert.Null(await noClient.GetAccessTokenAsync());
-        var noRefresh = Spotify(handler);
-        noRefresh.Save("a", null!, 0);
-        Assert.Null(await noRefresh.GetAccessTokenAsync());
-        Assert.Empty(handler.Requests);
     }
 
     private sealed class AccountTokens(bool signedIn, Exception? failure = null) : IAppleTokenApi

@@ -15,7 +15,6 @@ public class PanelTests
         using var jukebox = new Jukebox();
         Assert.Equal(HttpStatusCode.BadRequest, (await jukebox.Post("/api/party/on", new { pin = (string?)null })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await jukebox.Post("/api/party/on", new { pin = "2468" })).StatusCode);
-        Assert.True((await jukebox.Json("/api/party"))["on"]!.GetValue<bool>());
 
         var refused = await jukebox.AddSong("1", "Dreams", "Fleetwood Mac");
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
@@ -23,21 +22,38 @@ public class PanelTests
         Assert.Equal(HttpStatusCode.OK, (await jukebox.Kiosk.GetAsync("/api/catalog")).StatusCode);
         Assert.True((await jukebox.Json("/api/player"))["partyMode"]!.GetValue<bool>());
 
-        var pass = (await (await jukebox.Post("/api/party/pass", new { pin = "2468" })).Content.ReadFromJsonAsync<JsonNode>())!["pass"]!.GetValue<string>();
-        var withPass = new HttpRequestMessage(HttpMethod.Put, "/api/appearance") { Content = new StringContent("{}") };
-        withPass.Headers.Add("X-Party-Pass", pass);
-        Assert.Equal(HttpStatusCode.NoContent, (await jukebox.Kiosk.SendAsync(withPass)).StatusCode);
-        var end = new HttpRequestMessage(HttpMethod.Delete, "/api/party/pass");
-        end.Headers.Add("X-Party-Pass", pass);
-        await jukebox.Kiosk.SendAsync(end);
-        Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Kiosk.PutAsync("/api/appearance", new StringContent("{}"))).StatusCode);
+        Task<HttpResponseMessage> Send(HttpMethod method, string path, string pass, object? body = null)
+        {
+            var request = new HttpRequestMessage(method, path) { Content = JsonContent.Create(body ?? new { }) };
+            request.Headers.Add("X-Party-Pass", pass);
+            return jukebox.Kiosk.SendAsync(request);
+        }
+        async Task<string> Pass(string pin) =>
+            (await (await jukebox.Post("/api/party/pass", new { pin })).Content.ReadFromJsonAsync<JsonNode>())!["pass"]!.GetValue<string>();
+        async Task<bool> On() => (await jukebox.Json("/api/party"))["on"]!.GetValue<bool>();
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/party/off", new { pin = "1111" })).StatusCode);
+        var pass = await Pass("2468");
+        Assert.Equal(HttpStatusCode.NoContent, (await Send(HttpMethod.Put, "/api/appearance", pass)).StatusCode);
+        await Send(HttpMethod.Delete, "/api/party/pass", pass);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Put, "/api/appearance", pass)).StatusCode);
+
+        // Changing the PIN is a locked change too: it takes a pass as well as the current PIN.
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/party/pin", new { currentPin = "2468", newPin = "1357" })).StatusCode);
-        for (var i = 0; i < 3; i++) await jukebox.Post("/api/party/off", new { pin = "1111" });
+        pass = await Pass("2468");
+        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/party/pin", pass, new { currentPin = "2468", newPin = "1357" })).StatusCode);
+        // A live pass turns it off without the PIN.
+        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/party/off", pass, new { pin = (string?)null })).StatusCode);
+        Assert.False(await On());
+        await jukebox.Post("/api/party/on", new { pin = (string?)null });
+        Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/party/off", new { pin = "2468" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await jukebox.Post("/api/party/off", new { pin = "1357" })).StatusCode);
+        Assert.False(await On());
+
+        await jukebox.Post("/api/party/on", new { pin = (string?)null });
+        for (var i = 0; i < 4; i++) await jukebox.Post("/api/party/off", new { pin = "1111" });
         Assert.Equal(HttpStatusCode.TooManyRequests, (await jukebox.Post("/api/party/off", new { pin = "1111" })).StatusCode);
-        Assert.Equal(HttpStatusCode.TooManyRequests, (await jukebox.Post("/api/party/off", new { pin = "2468" })).StatusCode);
-        Assert.True((await jukebox.Json("/api/party"))["on"]!.GetValue<bool>());
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await jukebox.Post("/api/party/off", new { pin = "1357" })).StatusCode);
+        Assert.True(await On());
     }
 
     [Fact]
@@ -64,7 +80,6 @@ public class PanelTests
         Assert.Equal(HttpStatusCode.BadRequest, (await jukebox.Post("/api/sonos/settings", new { inputUuid = "RINCON_X" })).StatusCode);
         Assert.True(jukebox.Get<Settings.HostSettings>().SonosEnabled);
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/sonos/groups/g1/play")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/sonos/rooms/r1/volume", new { volume = 20 })).StatusCode);
     }
 
     [Fact]

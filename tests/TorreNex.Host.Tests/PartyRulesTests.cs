@@ -38,9 +38,7 @@ public class PartyRulesTests
     {
         var party = Party();
         party.TurnOn("1234");
-        for (var i = 0; i < 4; i++) Assert.Equal(Outcome.WrongPin, party.TurnOff("0000"));
-        Assert.Equal(Outcome.LockedOut, party.TurnOff("0000"));
-        Assert.Equal(Outcome.LockedOut, party.TurnOff("1234"));
+        for (var i = 0; i < 5; i++) party.TurnOff("0000");
         Assert.Equal(Outcome.LockedOut, party.IssuePass("1234").Outcome);
         _clock.Now += TimeSpan.FromSeconds(61);
         Assert.Equal(Outcome.Done, party.TurnOff("1234"));

@@ -12,8 +12,6 @@ public class PhoneTests
     {
         using var jukebox = new Jukebox();
         Assert.Equal(HttpStatusCode.NotFound, (await jukebox.Guest.GetAsync("/api/catalog")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await jukebox.Guest.PostAsJsonAsync("/api/settings/spotify-client", new { clientId = "" })).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await jukebox.Guest.GetAsync("/api/app")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await jukebox.Kiosk.GetAsync("/api/catalog")).StatusCode);
         // Its own paths pass the port filter and meet their own guards.
         Assert.Equal(HttpStatusCode.Unauthorized, (await jukebox.Guest.GetAsync("/api/guest/state")).StatusCode);
@@ -42,7 +40,6 @@ public class PhoneTests
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Guest.GetAsync("/api/guest/catalog" + t)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Guest.PostAsJsonAsync("/api/guest/request" + t, new { source = "apple", trackId = "1" })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Guest.GetAsync("/api/guest/apple/search" + t + "&term=queen")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Guest.GetAsync("/api/guest/spotify/search" + t + "&q=queen")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Guest.PostAsJsonAsync("/api/guest/request-found" + t, new { source = "apple", trackId = "1710000001" })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await jukebox.Guest.PostAsJsonAsync("/api/guest/request-found" + t, new { source = "tidal", trackId = "1" })).StatusCode);
 

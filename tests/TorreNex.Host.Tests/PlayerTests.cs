@@ -14,6 +14,7 @@ public class PlayerTests
     public async Task The_shared_queue_is_driven_from_the_kiosk_and_survives_a_restart()
     {
         var data = Directory.CreateTempSubdirectory().FullName;
+        JsonNode state;
         using (var jukebox = new Jukebox(data))
         {
             await jukebox.AddSong("1", "Dreams", "Fleetwood Mac");
@@ -26,7 +27,7 @@ public class PlayerTests
             await jukebox.Post("/api/player/add-artist", new { artistId });
             await jukebox.Post("/api/player/add-track", new { source = "spotify", trackId = "sp1", kind = "song", title = "Cloudbusting", artist = "Kate Bush", album = "Hounds of Love", mode = "next" });
             Assert.Equal(HttpStatusCode.BadRequest, (await jukebox.Post("/api/player/add-track", new { source = "tidal", trackId = "x", title = "t", artist = "a" })).StatusCode);
-            var state = await State(jukebox);
+            state = await State(jukebox);
             Assert.Equal("Hyperballad", state["current"]!["track"]!["title"]!.GetValue<string>());
             Assert.Equal(["Cloudbusting", "Dreams", "Landslide"], Titles(state));
 
@@ -38,8 +39,11 @@ public class PlayerTests
             await jukebox.Post("/api/player/next");
             await jukebox.Post("/api/player/playing", new { playing = false });
             await jukebox.Post("/api/player/volume", new { volume = 1.5 });
+            await jukebox.Post("/api/player/add", new { source = "apple", trackId = "1" });
+            await jukebox.Post("/api/player/add", new { source = "apple", trackId = "3" });
             await jukebox.Post("/api/player/shuffle");
             state = await State(jukebox);
+            Assert.Equal(["Dreams", "Hyperballad", "Landslide"], Titles(state).Order());
             Assert.Equal(("Cloudbusting", false, 1.0), (state["current"]!["track"]!["title"]!.GetValue<string>(),
                 state["playing"]!.GetValue<bool>(), state["volume"]!.GetValue<double>()));
 
@@ -58,12 +62,17 @@ public class PlayerTests
             Assert.Equal((true, false), (state["autoplay"]!.GetValue<bool>(), state["autoplayAllowed"]!.GetValue<bool>()));
             Assert.Equal(["Rock"], state["autoplayGenres"]!.AsArray().Select(g => g!.GetValue<string>()));
             await jukebox.Post("/api/player/ended", new { key, outputId = "tv" });
-            Assert.Equal("Landslide", (await State(jukebox))["current"]!["track"]!["title"]!.GetValue<string>());
+            var waiting = Titles(state);
+            state = await State(jukebox);
+            Assert.Equal(waiting[0], state["current"]!["track"]!["title"]!.GetValue<string>());
+            Assert.Equal(waiting[1..], Titles(state));
         }
 
         using var restarted = new Jukebox(data);
         var again = await State(restarted);
-        Assert.Equal(("Landslide", false), (again["current"]!["track"]!["title"]!.GetValue<string>(), again["playing"]!.GetValue<bool>()));
+        Assert.Equal((state["current"]!["track"]!["title"]!.GetValue<string>(), false),
+            (again["current"]!["track"]!["title"]!.GetValue<string>(), again["playing"]!.GetValue<bool>()));
+        Assert.Equal(Titles(state), Titles(again));
         await restarted.Post("/api/player/clear");
         Assert.Empty(Titles(await State(restarted)));
     }

@@ -71,17 +71,17 @@ public class ServicesTests
 
         var key = (await jukebox.Json("/api/player"))["current"]!["key"]!.GetValue<long>();
         await jukebox.Post("/api/player/failed", new { key, message = "gone", outputId = "tv", unavailable = true });
-        var state = await Until(jukebox, s => s["current"]!["track"]!["trackId"]!.GetValue<string>() == "1710000004");
+        var state = await Jukebox.Until(() => jukebox.Json("/api/player"), s => s["current"]!["track"]!["trackId"]!.GetValue<string>() == "1710000004");
         Assert.Equal("Rolling in the Deep", state["current"]!["track"]!["title"]!.GetValue<string>());
 
         await jukebox.Post("/api/player/next");
         key = (await jukebox.Json("/api/player"))["current"]!["key"]!.GetValue<long>();
         await jukebox.Post("/api/player/failed", new { key, message = "gone", outputId = "tv", unavailable = true });
-        state = await Until(jukebox, s => s["current"]!["track"]!["title"]!.GetValue<string>() == "Under Pressure");
+        state = await Jukebox.Until(() => jukebox.Json("/api/player"), s => s["current"]!["track"]!["title"]!.GetValue<string>() == "Under Pressure");
         Assert.Contains("isn't on Apple Music any more", state["lastError"]!["message"]!.GetValue<string>());
 
         // The Spotify song's artist has no card: Apple's picture of the lead artist is filled in.
-        state = await Until(jukebox, s => s["current"]!["artist"]!["imageUrl"]!.GetValue<string>() != "https://art/sp1");
+        state = await Jukebox.Until(() => jukebox.Json("/api/player"), s => s["current"]!["artist"]!["imageUrl"]!.GetValue<string>() != "https://art/sp1");
         Assert.Equal("Queen", state["current"]!["artist"]!["name"]!.GetValue<string>());
         Assert.Contains("600x600", state["current"]!["artist"]!["imageUrl"]!.GetValue<string>());
     }
@@ -112,16 +112,5 @@ public class ServicesTests
         Assert.True((await restarted.Json("/api/spotify/status"))["connected"]!.GetValue<bool>());
         Assert.Equal(HttpStatusCode.NoContent, (await restarted.Kiosk.DeleteAsync("/api/spotify/token")).StatusCode);
         Assert.False((await restarted.Json("/api/spotify/status"))["connected"]!.GetValue<bool>());
-    }
-
-    private static async Task<JsonNode> Until(Jukebox jukebox, Func<JsonNode, bool> done)
-    {
-        var state = await jukebox.Json("/api/player");
-        for (var i = 0; i < 100 && !done(state); i++)
-        {
-            await Task.Delay(50);
-            state = await jukebox.Json("/api/player");
-        }
-        return state;
     }
 }

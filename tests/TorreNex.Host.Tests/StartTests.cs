@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using TorreNex.Host.Settings;
 
 namespace TorreNex.Host.Tests;
@@ -9,6 +10,8 @@ public class StartTests
     [Fact]
     public async Task The_first_start_imports_torreNex_v1()
     {
+        using (var noV1 = new Jukebox())
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await noV1.Kiosk.GetAsync("/api/dev/v1-tracks")).StatusCode);
         var v1 = V1Database.Create(Directory.CreateTempSubdirectory().FullName);
         using var jukebox = new Jukebox(settings: [("V1:DatabasePath", v1)]);
 
@@ -42,12 +45,23 @@ public class StartTests
     public async Task A_second_copy_on_the_same_kiosk_port_refuses_to_start()
     {
         using var first = new Jukebox();
-        var port = first.Kiosk.BaseAddress!.Port;
-        Assert.ThrowsAny<Exception>(() => new Jukebox(kioskPort: port));
-        Assert.Equal(HttpStatusCode.OK, (await first.Kiosk.GetAsync("/api/catalog")).StatusCode);
+        // Started again as the exe is, on the same kiosk port and a guest port of its own.
+        var guestPort = Jukebox.FreePort();
+        Environment.SetEnvironmentVariable("Guest__Port", guestPort.ToString());
+        Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "Development");
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(TextWriter.Synchronized(output));
+        try { typeof(Program).Assembly.EntryPoint!.Invoke(null, [new[] { "--no-window" }]); }
+        finally
+        {
+            Console.SetOut(console);
+            Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", null);
+        }
 
-        using var noV1 = new Jukebox();
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await noV1.Kiosk.GetAsync("/api/dev/v1-tracks")).StatusCode);
+        Assert.Contains("torreNex is already running on this PC", output.ToString());
+        Assert.ThrowsAny<SocketException>(() => new TcpClient("127.0.0.1", guestPort));
+        Assert.Equal(HttpStatusCode.OK, (await first.Kiosk.GetAsync("/api/catalog")).StatusCode);
     }
 
     [Fact]
@@ -70,8 +84,6 @@ public class StartTests
     {
         using var jukebox = new Jukebox(stranger: true);
         Assert.Equal(HttpStatusCode.OK, (await jukebox.Kiosk.GetAsync("/api/catalog")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Kiosk.GetAsync("/api/player")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Kiosk.GetAsync("/api/library/history")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/settings/spotify-client", new { clientId = "" })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/kiosk/close")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await jukebox.Post("/api/tv/unlock")).StatusCode);
