@@ -33,6 +33,9 @@ public static class AccountEndpoints
         api.MapPost("/verify", async (VerifyRequest body, AccountService account, CancellationToken ct) =>
             await Run(async () =>
             {
+                if (string.IsNullOrWhiteSpace(body.Code))
+                    return Results.BadRequest(new { error = "Enter the code." });
+
                 await account.VerifyCodeAsync(body.Code, ct);
                 return Results.Ok(account.GetStatus());
             }));

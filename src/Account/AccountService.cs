@@ -85,8 +85,8 @@ public sealed class AccountService : IEntitlements {
             // The token is fetched inside the try, so a refresh that fails with SignedOutException
             // or a network error still ends in a local sign-out.
             await _api.LogoutAsync(await GetAccessTokenAsync(ct), ct);
-        } catch (Exception ex) when (ex is TorreNexApiException or HttpRequestException or SignedOutException) {
-            // Offline or already dead — either way we're signing out locally.
+        } catch (Exception ex) when (ex is TorreNexApiException or HttpRequestException or SignedOutException or OperationCanceledException) {
+            // Offline, timed out, cancelled or already dead — either way we're signing out locally.
             _log.LogInformation(ex, "Server sign-out failed; clearing local session anyway.");
         }
         // The local session is always cleared, whether or not the server confirmed the logout.

@@ -125,7 +125,7 @@ public sealed class CatalogStore : ICatalogSource, Player.IPlayerStateStore, Pla
         }
 
         var genres = artists.Select(a => a.Genre).Where(g => g.Length > 0)
-            .Distinct().Order(StringComparer.OrdinalIgnoreCase).ToList();
+            .Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase).ToList();
         return new CatalogSnapshot(genres, artists);
     }
 

@@ -130,7 +130,7 @@ public sealed partial class MusicProxy
     private static partial Regex Brackets();
     [GeneratedRegex(@"\s+-\s+.*\b(remaster(ed)?|version|edit|mix|mono|stereo)\b.*$", RegexOptions.IgnoreCase)]
     private static partial Regex VersionSuffix();
-    [GeneratedRegex(@"[^a-z0-9]")]
+    [GeneratedRegex(@"[^\p{L}\p{N}]")]
     private static partial Regex NonAlnum();
 
     /// Searches Apple Music's catalog for songs.

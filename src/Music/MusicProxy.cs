@@ -198,7 +198,7 @@ public sealed partial class MusicProxy
 
                 // Apple wraps a single item in a data array; a missing or empty array leaves attrs
                 // null and gives the 404 below.
-                var attrs = JsonNode.Parse(body!)?["data"]?[0]?["attributes"];
+                var attrs = JsonNode.Parse(body!)?["data"]?.AsArray().FirstOrDefault()?["attributes"];
                 var artist = attrs?["artistName"]?.GetValue<string>();
                 var album = attrs?["albumName"]?.GetValue<string>();
                 if (attrs?["name"]?.GetValue<string>() is not { } name)

@@ -66,8 +66,8 @@ public sealed class AutoplayBrain {
   private static string Key(string source, string trackId) => source + ":" + trackId;
 
   // Guests' plays count half.
-  internal static double WhoWeight(string addedBy) =>
-    addedBy.StartsWith("guest", StringComparison.Ordinal) ? 0.5 : 1;
+  internal static double WhoWeight(string? addedBy) =>
+    addedBy is not null && addedBy.StartsWith("guest", StringComparison.Ordinal) ? 0.5 : 1;
 
   /// <summary>
   /// Ages at or below zero (clock skew, future rows) count in full instead of above 1.
@@ -88,7 +88,7 @@ public sealed class AutoplayBrain {
 
     // v1's lifetime counts of tracks it never timestamped, on a log scale
     // at half weight.
-    foreach (var row in data.V1Counts)
+    foreach (var row in data.V1Counts ?? [])
       brain.Add(brain._popularity, Key(row.Source, row.TrackId),
         0.5 * Math.Log(1 + Math.Max(0, row.Plays)));
 

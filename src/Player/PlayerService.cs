@@ -583,7 +583,7 @@ public sealed class PlayerService
         var playing = _current is null ? null : Key(_current.Track);
         // An empty genre list means every genre qualifies.
         var pool = snapshot.Artists
-            .Where(a => _autoplayGenres.Count == 0 || _autoplayGenres.Contains(a.Genre))
+            .Where(a => _autoplayGenres.Count == 0 || _autoplayGenres.Contains(a.Genre, StringComparer.OrdinalIgnoreCase))
             .SelectMany(a => a.Tracks.Select(t => (artist: a, track: t)))
             .Where(x => !_recent.Contains(Key(x.track)) && Key(x.track) != playing)
             .ToList();

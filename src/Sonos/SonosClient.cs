@@ -61,11 +61,12 @@ public sealed partial class SonosClient
             // One listener per interface so responses are attributed to the network that saw them.
             foreach (var local in locals)
             {
+                UdpClient? udp = null;
                 try
                 {
                     // Bound to the interface address on an ephemeral port, so replies return to
                     // this socket.
-                    var udp = new UdpClient(new IPEndPoint(local, 0));
+                    udp = new UdpClient(new IPEndPoint(local, 0));
                     // Forces the multicast out through this interface rather than the default
                     // route.
                     udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, local.GetAddressBytes());
@@ -77,7 +78,8 @@ public sealed partial class SonosClient
                     // doesn't stop the others.
                     listeners.Add(udp);
                 }
-                catch (SocketException ex) { _log.LogDebug(ex, "SSDP send failed on {Local}", local); }
+                catch (SocketException ex) { udp?.Dispose(); _log.LogDebug(ex, "SSDP send failed on {Local}", local); }
+                catch { udp?.Dispose(); throw; }
             }
 
             // The timeout starts only after every send, so the total wait is the send time plus

@@ -120,7 +120,7 @@ public sealed class SonosService : BackgroundService
         {
             // Takes the member flagged as coordinator, falling back to the first member if none is
             // flagged; it throws on a group with no members.
-            var coord = g.Members.First(m => m.IsCoordinator || m == g.Members[0]);
+            var coord = g.Members.FirstOrDefault(m => m.IsCoordinator) ?? g.Members[0];
 
             // These calls don't depend on each other, so they run concurrently.
             var state  = sonos.GetTransportStateAsync(coord.Ip, ct);

@@ -54,8 +54,14 @@ public class AccountTests
             await jukebox.SignIn("kept@example.com");
         Assert.DoesNotContain("kept@example.com", File.ReadAllText(Path.Combine(data, "account.bin")));
 
-        using var restarted = new Jukebox(data);
+        // Restarted with an account service that never answers: a sign-out given up on still signs out here.
+        using var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var restarted = new Jukebox(data, settings: [("TorreNexApi:BaseUrl", "http://" + silent.LocalEndpoint + "/")]);
         Assert.Equal("kept@example.com", (await restarted.Json("/api/account"))["email"]!.GetValue<string>());
+        using var giveUp = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => restarted.Kiosk.PostAsync("/api/account/logout", null, giveUp.Token));
+        Assert.False((await Jukebox.Until(() => restarted.Json("/api/account"), s => !s["signedIn"]!.GetValue<bool>()))["signedIn"]!.GetValue<bool>());
     }
 
     [Fact]

@@ -16,16 +16,17 @@ public class AutoplayBrainTests
         new CatalogArtist(3, "C", "Jazz", "", [Song("c1")]),
     ]);
 
-    private static PlayRow Play(string id, double hoursAgo, string by = "kiosk", bool auto = false) =>
+    private static PlayRow Play(string id, double hoursAgo, string? by = "kiosk", bool auto = false) =>
         new("apple", id, auto, by, Now.AddHours(-hoursAgo));
 
     [Fact]
     public void Plays_lift_skips_sink_and_the_same_artist_is_held_back()
     {
         var brain = AutoplayBrain.Build(new AutoplayData(
-            [Play("a1", 3), Play("b1", 2.9), Play("a1", 2), Play("b1", 1.9), Play("a1", 1.5), Play("c1", 1, auto: true)],
+            [Play("a1", 3), Play("b1", 2.9), Play("a1", 2), Play("b1", 1.9, by: null), Play("a1", 1.5), Play("c1", 1, auto: true)],
             [new SkipRecord("apple", "a2", true, 5, Now.AddDays(-1))],
-            []), Catalog, Now, TimeZoneInfo.Utc);
+            // No adder on a play, and no v1 stats table, are both allowed.
+            null), Catalog, Now, TimeZoneInfo.Utc);
 
         Assert.Equal(1, AutoplayBrain.Empty.Weight(Song("c1"), 3, null));
         Assert.True(brain.Weight(Song("a1"), 1, null) > brain.Weight(Song("b1"), 2, null));

@@ -29,7 +29,7 @@ internal sealed class Jukebox : IDisposable
     }
 
     private readonly WebApplicationFactory<Program> _factory;
-    private readonly List<string> _set = [];
+    private readonly List<(string Name, string? Before)> _set = [];
 
     public HttpClient Kiosk { get; }
     public HttpClient Guest { get; }
@@ -105,8 +105,8 @@ internal sealed class Jukebox : IDisposable
     private void Set(string key, string value)
     {
         var name = key.Replace(":", "__");
+        _set.Add((name, Environment.GetEnvironmentVariable(name)));
         Environment.SetEnvironmentVariable(name, value);
-        _set.Add(name);
     }
 
     internal static int FreePort()
@@ -123,6 +123,6 @@ internal sealed class Jukebox : IDisposable
         Kiosk?.Dispose();
         Guest?.Dispose();
         _factory.Dispose();
-        foreach (var name in _set) Environment.SetEnvironmentVariable(name, null);
+        foreach (var (name, before) in _set) Environment.SetEnvironmentVariable(name, before);
     }
 }
