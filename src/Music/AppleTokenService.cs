@@ -97,7 +97,8 @@ public sealed class AppleTokenService
         {
             return await _api.FetchAsync(ct);
         }
-        catch (Exception e) when (e is TorreNexApiException or HttpRequestException or SignedOutException)
+        catch (Exception e) when (e is TorreNexApiException or HttpRequestException or SignedOutException
+                                   || (e is TaskCanceledException && !ct.IsCancellationRequested))
         {
             _log.LogWarning("Couldn't get an Apple Music token from torreNex: {Message}", e.Message);
             throw new AppleTokenUnavailableException("Couldn't get Apple Music access from torreNex. Check the internet connection and try again.");

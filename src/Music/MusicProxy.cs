@@ -165,7 +165,7 @@ public sealed partial class MusicProxy
             Remember(url, body);
             return (body, null);
         }
-        catch (HttpRequestException)
+        catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !ct.IsCancellationRequested))
         {
             return (null, Message($"Couldn't reach {service}. Is the jukebox online?", 502));
         }

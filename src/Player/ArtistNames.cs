@@ -38,9 +38,8 @@ public static partial class ArtistNames
   private static partial Regex FeatPattern();
 
   /// <summary>
-  /// The input is lowercased first, so only this lowercase class is needed. Non-ASCII letters are
-  /// removed too.
+  /// Letters and digits of any script are kept; the input is lowercased first.
   /// </summary>
-  [GeneratedRegex("[^a-z0-9]")]
+  [GeneratedRegex(@"[^\p{L}\p{N}]")]
   private static partial Regex NotAlphanumeric();
 }

@@ -28,10 +28,10 @@ public class MusicRulesTests
         Assert.Equal(0, MusicProxy.MatchScore(asked, "Rock and Roll", "Lez Zeppelin", null));
         Assert.Equal(0, MusicProxy.MatchScore(asked, "Rock and Roll (Live)", "Led Zeppelin", null));
         Assert.Equal(0, MusicProxy.MatchScore(asked, "Black Dog", "Led Zeppelin", "Led Zeppelin IV"));
-        // A title in another script is compared by its own letters.
+        // Titles and artists in another script are compared by their own letters.
         var yoru = new CatalogTrack("apple", "2", "song", "夜に駆ける", "YOASOBI", "THE BOOK", "");
         Assert.Equal(0, MusicProxy.MatchScore(yoru, "群青", "YOASOBI", "THE BOOK"));
-        Assert.Equal(4, MusicProxy.MatchScore(yoru, "夜に駆ける", "YOASOBI", "THE BOOK"));
+        Assert.Equal(4, MusicProxy.MatchScore(yoru with { Artist = "ヨアソビ" }, "夜に駆ける", "ヨアソビ", "THE BOOK"));
     }
 
     private SpotifyAuth Spotify(ScriptedHandler handler) =>
