@@ -680,10 +680,7 @@ public sealed class CatalogStore : ICatalogSource, Player.IPlayerStateStore, Pla
     }
 
     static SqliteCommand Cmd(SqliteConnection con, string sql, SqliteTransaction? tx = null)
-    {
-        var cmd = new SqliteCommand(sql, con, tx);
-        return cmd;
-    }
+        => new SqliteCommand(sql, con, tx);
 
     public void Record(Player.PlayRecord play)
     {

@@ -5,7 +5,7 @@ using TorreNex.Host.Player;
 namespace TorreNex.Host.Catalog;
 
 /// <summary>
-/// The local library API (§7.2.1): artists, their tracks and the
+/// The local library API: artists, their tracks and the
 /// playlists. This is what the Library tab reads — works with no
 /// service signed in.
 /// </summary>
@@ -33,8 +33,8 @@ public static class LibraryEndpoints
     /// already does: source + that service's ID.</summary>
     public sealed record TrackRef(string Source, string TrackId);
 
-    /// <summary>Edit a song by hand — everything except its service and
-    /// track ID, and optionally which artist tile it belongs to.
+    /// <summary>Edit a song by hand — its service, track ID and display fields,
+    /// and optionally which artist tile it belongs to.
     /// Pro-only: free users can clean up their library, not hand-edit it.</summary>
     public sealed record TrackEditRequest(TrackRef Current, TrackBody Track, long ArtistId);
 
@@ -48,12 +48,12 @@ public static class LibraryEndpoints
         // image routes mapped onto it below.
         var g = app.MapGroup("/api").LocalOrScreen();
 
-        // ---- Library (§7.2.1) -------------------------------------
+        // ---- Library -------------------------------------
 
-        /// <summary>Save a song (§7.2).</summary>
+        /// <summary>Save a song.</summary>
         g.MapPost("/library/add", AddToLibrary);
 
-        /// <summary>Edit an artist tile by hand (§7.2.1) — cover picture
+        /// <summary>Edit an artist tile by hand — cover picture
         /// (https), display name, genre. Free feature: tidying your own
         /// library is never paywalled.</summary>
         g.MapPut("/library/artists/{id:long}", (long id, ArtistEditRequest r, CatalogStore store) =>
@@ -76,9 +76,8 @@ public static class LibraryEndpoints
         g.MapDelete("/library/artists/{id:long}",
             (long id, CatalogStore store) => store.DeleteArtist(id) ? Results.NoContent() : Results.NotFound());
 
-        /// <summary>Edit a song by hand (§7.2.1) — title, artist name,
-        /// artwork, kind, album, and which artist tile it's filed under —
-        /// everything except its service and track ID, which stay fixed.
+        /// <summary>Edit a song by hand — service, track ID, title, artist name,
+        /// artwork, kind, album, and which artist tile it's filed under.
         /// Pro-only: free users can clean up their library (repair/remove)
         /// but not hand-edit it.</summary>
         g.MapPut("/library/tracks", (TrackEditRequest r, CatalogStore store, IEntitlements entitlements) =>
@@ -101,7 +100,7 @@ public static class LibraryEndpoints
             };
         });
 
-        /// <summary>Remove one song (§7.2.1).</summary>
+        /// <summary>Remove one song.</summary>
         g.MapPost("/library/tracks/delete",
             (TrackRef r, CatalogStore store) => store.DeleteTrack(r.Source.ToLowerInvariant(), r.TrackId)
                 ? Results.NoContent() : Results.NotFound());
@@ -112,7 +111,7 @@ public static class LibraryEndpoints
         g.MapGet("/library/history",
             (CatalogStore store) => store.History(300));
 
-        /// <summary>Library Repair (§7.2.1/§7.2.2): check the saved
+        /// <summary>Library Repair: check the saved
         /// songs against Apple Music and report the result; 503 when
         /// the check couldn't be made.</summary>
         g.MapPost("/library/repair", async (LibraryRepair repair, CancellationToken ct) =>
@@ -125,7 +124,7 @@ public static class LibraryEndpoints
                 : Results.Ok(report);
         });
 
-        // ---- Playlists (§7.2.2) -----------------------------------
+        // ---- Playlists -----------------------------------
 
         g.MapGet("/playlists", (CatalogStore store) => store.Playlists());
 
@@ -158,7 +157,7 @@ public static class LibraryEndpoints
                 : store.DeletePlaylist(id) ? Results.NoContent() : Results.NotFound());
     }
 
-    /// <summary>Save a song (§7.2) — the logic behind POST /api/library/add,
+    /// <summary>Save a song — the logic behind POST /api/library/add,
     /// pulled out so other callers can share it.</summary>
     internal static IResult AddToLibrary(LibraryAddRequest r, CatalogStore store)
     {
@@ -175,7 +174,7 @@ public static class LibraryEndpoints
         return Results.Ok(new { added = result.Added, artistId = result.ArtistId, newArtist = result.NewArtist });
     }
 
-    /// <summary>Add a song to a playlist (§7.2.2) — the logic behind
+    /// <summary>Add a song to a playlist — the logic behind
     /// POST /api/playlists/add, pulled out so other callers can share it.</summary>
     internal static IResult AddToPlaylist(PlaylistAddRequest r, CatalogStore store, IEntitlements entitlements)
     {
@@ -200,7 +199,7 @@ public static class LibraryEndpoints
         return Results.Ok(new { added, playlistId });
     }
 
-    /// <summary>Queue a playlist (§7.2.2) — resolve every
+    /// <summary>Queue a playlist — resolve every
     /// (CatalogTrack, PlayerArtist) pair <see cref="PlaylistItems"/> knows
     /// about, optionally shuffle them, then hand them all to
     /// <see cref="PlayerService.AddList"/>.</summary>

@@ -50,17 +50,17 @@ public static class LibrarySearch
         {
             // The artist score, 0 when the artist didn't match, lets each of their tracks inherit
             // it.
-            var byName = byArtist.GetValueOrDefault(artist);
+            var artistScore = byArtist.GetValueOrDefault(artist);
             foreach (var track in artist.Tracks)
             {
                 var score = Score(words, track.Title, typosOk);
                 // Title matches rank above the artist's own score; failing
                 // both, the query words may spread over title, artist and album.
-                var kept = score > 0 ? 10 + score
-                    : byName > 0 ? byName
+                var trackScore = score > 0 ? 10 + score
+                    : artistScore > 0 ? artistScore
                     : MatchesAll(words, typosOk, track.Title, track.Artist, track.Album, artist.Name) ? 1
                     : 0;
-                if (kept > 0) tracks.Add(new TrackHit(track, artist, kept));
+                if (trackScore > 0) tracks.Add(new TrackHit(track, artist, trackScore));
             }
         }
 
