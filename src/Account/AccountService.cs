@@ -17,12 +17,12 @@ public sealed class AccountService : IEntitlements {
     private readonly TimeProvider _time;
     /// <summary>Serialises access-token refresh so a burst of callers doesn't stampede the API.</summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
-    /// <summary>State.</summary>
+    /// <summary>The signed-in account, or null when signed out.</summary>
     private StoredAccount? _account;
     /// <summary>Email between login request and code verification.</summary>
     private string? _pendingEmail;
 
-    /// <summary>Wires the account service into the local player state.</summary>
+    /// <summary>Takes its collaborators and loads any account saved by an earlier run.</summary>
     public AccountService(TorreNexApiClient api, AccountStore store, LicenceVerifier verifier,
                           ILogger<AccountService> log, TimeProvider? time = null) {
         _api = api; _store = store; _verifier = verifier; _log = log;

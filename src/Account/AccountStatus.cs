@@ -5,7 +5,7 @@ namespace TorreNex.Host.Account;
 public sealed record AccountStatus(
     bool SignedIn,
     string? Email,
-    /// <summary>A change of login address not yet confirmed — the token was emailed to this.</summary>
+    /// <summary>The address a sign-in code was sent to, while that code awaits verification.</summary>
     string? PendingEmail,
     string? Plan,
     string? SubscriptionStatus,

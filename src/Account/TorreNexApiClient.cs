@@ -59,7 +59,7 @@ public sealed class TorreNexApiClient
 	public Task<UrlResponse> CreatePortalAsync(string accessToken, CancellationToken ct)
 		=> SendAsync<UrlResponse>(HttpMethod.Post, "api/cv2/billing/portal", accessToken, null, ct);
 
-	/// <summary>Turns control on or off.</summary>
+	/// <summary>Turns voice control on or off for this jukebox.</summary>
 	public Task<VoiceStatusResponse> SetVoiceJukeboxAsync(string accessToken, bool on, CancellationToken ct)
 		=> SendAsync<VoiceStatusResponse>(HttpMethod.Post, "api/cv2/voice/jukebox", accessToken, new { on }, ct);
 

@@ -23,9 +23,8 @@ public sealed class TorreNexAppleTokenApi : IAppleTokenApi
 	/// </summary>
 	public async Task<(string Token, DateTimeOffset Expires)> FetchAsync(CancellationToken ct)
 	{
-		var mint = _api.GetAppleDeveloperTokenAsync(await _account.GetAccessTokenAsync(ct), ct);
-		var t = await mint;
+		var response = await _api.GetAppleDeveloperTokenAsync(await _account.GetAccessTokenAsync(ct), ct);
 		// Only the token and its expiry are passed on; the rest of the response is dropped.
-		return (t.Token, t.ExpiresUtc);
+		return (response.Token, response.ExpiresUtc);
 	}
 }

@@ -36,8 +36,8 @@ public static class V1Catalog
     private static List<V1Track> Read(string path)
     {
         // Read-only: V1 is the user's live library. Never write.
-        var uri = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly }.ToString();
-        using var connection = new SqliteConnection(uri);
+        var connectionString = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly }.ToString();
+        using var connection = new SqliteConnection(connectionString);
         connection.Open();
 
         // Catalogue rows and playlist rows both hold tracks; the List column says which one each came from.

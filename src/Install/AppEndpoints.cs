@@ -22,30 +22,30 @@ public static class AppEndpoints
     {
         // Every route in this group is reachable from this PC or the TV screen; the two routes
         // wrapped in LocalOnly below narrow that to this PC.
-        var app_ = ScreenAccess.LocalOrScreen(app.MapGroup("/api/app"));
-        app_.MapGet("/", (UpdateService updates) => Results.Ok(new
+        var api = ScreenAccess.LocalOrScreen(app.MapGroup("/api/app"));
+        api.MapGet("/", (UpdateService updates) => Results.Ok(new
         {
             current = updates.Current,
             startWithWindows = StartWithWindows.IsOn,
             firewall = PhoneFirewall.IsAllowed(guestPort),
             logsFolder = FileLoggerProvider.Folder,
         }));
-        app_.MapPut("/settings", (AppSettingsRequest r, UpdateService updates) =>
+        api.MapPut("/settings", (AppSettingsRequest r, UpdateService updates) =>
         {
             if (r.AutoInstall is { } auto) updates.AutoInstall = auto;
             if (r.StartWithWindows is { } on) StartWithWindows.Set(on);
             return Results.NoContent();
         });
-        app_.MapPost("/updates/check", async (UpdateService updates) =>
+        api.MapPost("/updates/check", async (UpdateService updates) =>
         {
             await updates.CheckAsync(default);
             return Results.Ok(updates.Current);
         });
         // 409 means nothing has been downloaded and staged yet, so the panel should check first.
-        app_.MapPost("/updates/apply", (UpdateService updates) =>
+        api.MapPost("/updates/apply", (UpdateService updates) =>
             updates.Apply() ? Results.NoContent() : Results.Json(new { error = "No update is ready to install." }, statusCode: 409));
         // The firewall rule lets the phone connect, so only this PC may change it.
-        ScreenAccess.LocalOnly(app_.MapPost("/firewall/allow", async () =>
+        ScreenAccess.LocalOnly(api.MapPost("/firewall/allow", async () =>
         {
             var added = await PhoneFirewall.AllowAsync(guestPort);
             // AllowAsync can report false when the rule already exists, so a rule that is present
@@ -55,7 +55,7 @@ public static class AppEndpoints
                 : Results.Json(new { error = "Windows didn't allow it (an administrator has to say Yes)." }, statusCode: 409);
         }));
         // The panel's Quit button.
-        ScreenAccess.LocalOnly(app_.MapPost("/quit", (IHostApplicationLifetime life) =>
+        ScreenAccess.LocalOnly(api.MapPost("/quit", (IHostApplicationLifetime life) =>
         {
             // Close the TV and remote screens first, so the app really ends.
             foreach (var name in new[] { KioskLauncher.PlayerWindow, KioskLauncher.KioskWindow })

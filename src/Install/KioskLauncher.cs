@@ -44,14 +44,14 @@ public static class KioskLauncher
         // The TV screen opens the player page full screen; the remote screen opens the root page
         // maximized. Autoplay is allowed so playback can start without a click. Port 0 lets Edge
         // choose a free debugging port, so two instances never clash.
-        string[] lauchStrings = [
+        string[] arguments = [
             $"--app=http://127.0.0.1:{kioskPort}/{(tv ? "player" : "")}",
             tv ? "--start-fullscreen" : "--start-maximized",
             "--autoplay-policy=no-user-gesture-required",
             "--user-data-dir=" + EdgeDevTools.ProfileDirectory,
             "--no-first-run",
             "--remote-debugging-port=0" ];
-        foreach (var arg in lauchStrings)
+        foreach (var arg in arguments)
         {
             psi.ArgumentList.Add(arg);
         }

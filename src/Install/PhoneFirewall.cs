@@ -68,14 +68,14 @@ public static class PhoneFirewall
         }
         foreach (var token in ports.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            var dash = token.Split('-');
-            if (dash.Length == 1 && int.TryParse(dash[0], out int single) && single == port)
+            var bounds = token.Split('-');
+            if (bounds.Length == 1 && int.TryParse(bounds[0], out int single) && single == port)
             {
                 return true;
             }
             // A range like "8000-8100" matches both ends inclusively; tokens that fail to parse
             // are skipped, never thrown.
-            if (dash.Length == 2 && int.TryParse(dash[0], out int from) && int.TryParse(dash[1], out int to)
+            if (bounds.Length == 2 && int.TryParse(bounds[0], out int from) && int.TryParse(bounds[1], out int to)
                 && port >= from && port <= to)
             {
                 return true;
