@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using System.Net;
+using TorreNex.Host.Install;
 
 namespace TorreNex.Host;
 
@@ -20,7 +21,7 @@ public static class KioskWindowEndpoints
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
 
-            var handle = Displays.FindEdgeWindow("torreNex");
+            var handle = Displays.FindEdgeWindow(KioskLauncher.KioskWindow);
 
             // A handle of 0 means no torreNex window was found.
             if ( handle == 0 )

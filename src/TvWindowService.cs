@@ -1,5 +1,6 @@
 using System.Text.Json;
 using TorreNex.Host.Catalog;
+using TorreNex.Host.Install;
 
 namespace TorreNex.Host;
 
@@ -66,7 +67,6 @@ public sealed class TvWindowService(CatalogStore store, ILogger<TvWindowService>
             return Outcome.NoDisplayChosen;
         }
 
-        // The saved display is read again under the gate, since it may have changed while waiting.
         await _gate.WaitAsync(ct);
         try
         {
@@ -78,7 +78,7 @@ public sealed class TvWindowService(CatalogStore store, ILogger<TvWindowService>
                 return Outcome.DisplayNotConnected;
             }
 
-            var hwnd = Displays.FindEdgeWindow("cvPlayer");
+            var hwnd = Displays.FindEdgeWindow(KioskLauncher.PlayerWindow);
             var waited = TimeSpan.Zero;
 
             // Polls every 250 ms; a waitForWindow of 1 s gives up to four retries after the first
@@ -86,7 +86,7 @@ public sealed class TvWindowService(CatalogStore store, ILogger<TvWindowService>
             while ( hwnd == 0 && waited < waitForWindow )
             {
                 await Task.Delay(250, ct);
-                hwnd = Displays.FindEdgeWindow("cvPlayer");
+                hwnd = Displays.FindEdgeWindow(KioskLauncher.PlayerWindow);
                 waited += TimeSpan.FromMilliseconds(250);
             }
 

@@ -14,7 +14,7 @@ public sealed class SonosService : BackgroundService
     IEntitlements    entitlements;
     ILogger<SonosService> log;
 
-    readonly ConcurrentDictionary<string, (bool avTransport, bool renderingControl)>
+    readonly ConcurrentDictionary<string, (bool lineIn, bool tv)>
         _caps = new();
     readonly SemaphoreSlim _wake = new(0);
 
@@ -132,13 +132,12 @@ public sealed class SonosService : BackgroundService
                 // A speaker whose capability fetch failed has no cache entry and reads as (false,
                 // false), so it shows no controls but is asked again on the next poll.
                 var c = _caps.GetValueOrDefault(m.Uuid);
-                return new SonosRoom(m.Uuid, m.Name, await sonos.GetVolumeAsync(m.Ip, ct), c.avTransport, c.renderingControl);
+                return new SonosRoom(m.Uuid, m.Name, await sonos.GetVolumeAsync(m.Ip, ct), c.lineIn, c.tv);
             }));
 
             // Per-room volumes are awaited before the coordinator calls, so a failure anywhere
             // fails the whole refresh and the catch in ExecuteAsync keeps the old groups.
-            var uri_ = await uri;
-            var source = DescribeSource(uri_, all, input?.Uuid);
+            var source = DescribeSource(await uri, all, input?.Uuid);
 
             var tr = await track;
             // On a line-in or TV source the track metadata says nothing useful, so the source is shown instead.
@@ -151,11 +150,10 @@ public sealed class SonosService : BackgroundService
                 await volume, source, tr);
         }));
 
-        // Only speakers with AVTransport are offered as devices, which is what source selection
-        // needs.
+        // Only speakers with a Line-In (AudioIn) are offered as input devices.
         _snapshot = new SonosSnapshot(true, true, "ready", null, input,
             groups.OrderBy(g => g.Name, StringComparer.OrdinalIgnoreCase).ToList(),
-            all.Where(m => _caps.GetValueOrDefault(m.Uuid).avTransport)
+            all.Where(m => _caps.GetValueOrDefault(m.Uuid).lineIn)
                .Select(m => new SonosDevice(m.Uuid, m.Name)).ToList(),
             DateTimeOffset.UtcNow);
     }
