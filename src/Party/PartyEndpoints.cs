@@ -54,7 +54,7 @@ public static class PartyEndpoints
     }
 
     /// <summary>Whether this request carries a live pass.</summary>
-    private static bool Passable(HttpContext http, PartyModeService party)
+    private static bool HasLivePass(HttpContext http, PartyModeService party)
         => party.PassValid(http.Request.Headers[PassHeader]);
 
     /// <summary>
@@ -69,7 +69,7 @@ public static class PartyEndpoints
             // only reached for listed changes while Party Mode is on. PassValid also renews the
             // pass, so a pass is only renewed by a request that needed it.
             if (IsLocked(http.Request.Method, http.Request.Path.Value ?? "")
-                && party.On && !Passable(http, party))
+                && party.On && !HasLivePass(http, party))
             {
                 http.Response.StatusCode = StatusCodes.Status403Forbidden;
                 // The body carries kind "party" so a client can tell this refusal apart from the
@@ -87,17 +87,17 @@ public static class PartyEndpoints
     /// </summary>
     public static void MapPartyEndpoints(this WebApplication app)
     {
-        var party = app.MapGroup("/api/party").LocalOrScreen();
+        var group = app.MapGroup("/api/party").LocalOrScreen();
 
         // hasPin tells the page whether turning on must ask for a new PIN first.
-        party.MapGet("/", (PartyModeService party) => new { on = party.On, hasPin = party.HasPin });
+        group.MapGet("/", (PartyModeService party) => new { on = party.On, hasPin = party.HasPin });
 
         // Turning on never asks for the current PIN; the body's Pin is only used when no PIN is
         // set yet.
-        party.MapPost("/on", (PinRequest r, PartyModeService party) => Reply(party.TurnOn(r.Pin), party));
+        group.MapPost("/on", (PinRequest r, PartyModeService party) => Reply(party.TurnOn(r.Pin), party));
 
         // Off: the PC holding a live pass, or the PIN.
-        party.MapPost("/off", (PinRequest r, HttpRequest req, PartyModeService party) =>
+        group.MapPost("/off", (PinRequest r, HttpRequest req, PartyModeService party) =>
         {
             // A live pass turns Party Mode off without the PIN. Turning off clears every pass,
             // including this one.
@@ -110,7 +110,7 @@ public static class PartyEndpoints
         });
 
         // The PC proves the PIN once and gets a pass: every guard test after this rides the pass.
-        party.MapPost("/pass", (PinRequest r, PartyModeService party) =>
+        group.MapPost("/pass", (PinRequest r, PartyModeService party) =>
         {
             // While Party Mode is off this succeeds with a null pass, so the reply is 200 with
             // pass null.
@@ -119,7 +119,7 @@ public static class PartyEndpoints
         });
 
         // The pass dies with its PC (the page unloads); it travels in the pass header.
-        party.MapDelete("/pass", (HttpRequest req, PartyModeService party) =>
+        group.MapDelete("/pass", (HttpRequest req, PartyModeService party) =>
         {
             // A missing or unknown pass is a no-op, and the reply is 204 either way.
             party.EndPass(req.Headers[PassHeader]);
@@ -127,11 +127,11 @@ public static class PartyEndpoints
         });
 
         // Change the PIN, proving the old one when there is one.
-        party.MapPost("/pin", (ChangePinRequest r, PartyModeService party)
+        group.MapPost("/pin", (ChangePinRequest r, PartyModeService party)
             => Reply(party.ChangePin(r.CurrentPin, r.NewPin), party));
     }
 
-    /// <summary>The remote's own Party Mode flag, behind its PIN/token auth.</summary>
+    /// <summary>The remote's own Party Mode flag, behind the remote group's device-token or screen auth.</summary>
     internal static void MapAdminParty(this RouteGroupBuilder remote)
     {
         remote.MapGet("/party", (PartyModeService party) => new { on = party.On });

@@ -13,7 +13,7 @@ namespace TorreNex.Host.Remote;
 
 // The phone's control surface. Two groups, different guards:
 //
-//   /api/remote/pair            — public; the 4-char code in the body authenticates once
+//   /api/remote/pair            — public; the 10-char code in the body authenticates once
 //   /api/remote/admin/**        — the jukebox's own UI; same local/screen rules as the panel
 //   /api/remote/**              — device-bearer; a paired phone acting as its owner
 //
@@ -201,7 +201,7 @@ public static class RemoteEndpoints
         RemoteService.PairOutcome.Paired => Results.Ok(new { token }),
         RemoteService.PairOutcome.TooManyDevices => Results.Json(new
         {
-            error = $"This jukebox already has {10} phones paired. " +
+            error = $"This jukebox already has {RemoteService.MaxDevices} phones paired. " +
                     "Remove one in Settings → Admin Remote.",
         }, statusCode: StatusCodes.Status409Conflict),
         RemoteService.PairOutcome.Disabled => Results.Json(new

@@ -106,11 +106,11 @@ public sealed class RemoteService
       _pairing = null;
       string token = Base64Url(RandomNumberGenerator.GetBytes(32));
       var now = _clock.GetUtcNow();
-      string device = string.IsNullOrWhiteSpace(name) ? "Phone" : name.Trim();
+      string deviceName = string.IsNullOrWhiteSpace(name) ? "Phone" : name.Trim();
       list.Add(
         new Device(
           Id: Base64Url(RandomNumberGenerator.GetBytes(9)),
-          Name: device.Length > 40 ? device[..40] : device,
+          Name: deviceName.Length > 40 ? deviceName[..40] : deviceName,
           Hash: Hash(token),
           Paired: now,
           LastSeen: now

@@ -41,7 +41,7 @@ public static class AppearanceEndpoints
     /// <summary>Maps the appearance endpoints under /api/appearance.</summary>
     public static void MapAppearanceEndpoints(this WebApplication app)
     {
-        const int MaxBytes = 16 * 1024;
+        const int MaxLength = 16 * 1024;
         var group = app.MapGroup("/api/appearance").LocalOrScreen();
 
         // With nothing saved, an empty object is returned so clients can always parse the reply as
@@ -56,7 +56,7 @@ public static class AppearanceEndpoints
             // Length counts UTF-16 chars rather than bytes, so a 16 KiB cap in characters can
             // admit more bytes of multi-byte text. The limit is checked only after the whole body
             // has been read.
-            if (body.Length > MaxBytes)
+            if (body.Length > MaxLength)
                 return Results.BadRequest(new { error = "Appearance settings are too large." });
             // Ensure it parses as a JSON object before storing it.
             try
