@@ -28,8 +28,8 @@ public static class GuestEndpoints
             // reachable from the guest port, including /api/guest/admin, which its own group
             // guards separately.
             var allowed = path == "/guest" || path.StartsWith("/guest/") || path.StartsWith("/api/guest/")
-                // The panel surface comes in over the tunnel too: its pages,
-                // their reads, and the actions its registry cell can see.
+                // The remote and panel surfaces come in over the tunnel too: their pages,
+                // their reads and their actions, each guarded by its own group.
                 || path == "/remote" || path.StartsWith("/remote/") || path.StartsWith("/api/remote/")
                 || path == "/panel" || path.StartsWith("/panel/") || path.StartsWith("/api/panel/")
                 || path.StartsWith("/assets/") || path.StartsWith("/media/covers/")
@@ -90,7 +90,7 @@ public static class GuestEndpoints
                 return Results.Json(new { error = "Guest requests are turned off on this jukebox." }, statusCode: 403);
             var snapshot = catalog.Load();
             // A null catalog load maps to 503 rather than an empty list.
-            return snapshot is null ? Results.Problem("Catalog unavailable.", statusCode: 503) : (IResult)Results.Ok(snapshot);
+            return snapshot is null ? Results.Problem("Catalog unavailable.", statusCode: 503) : Results.Ok(snapshot);
         });
         api.MapPost("/request", (GuestRequest r, HttpContext http, GuestService g) =>
             Answer(g.Request(GuestId(http), r.Source, r.TrackId)));

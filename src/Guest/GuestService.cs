@@ -10,7 +10,7 @@ namespace TorreNex.Host.Guest;
 
 /// <summary>
 /// The guest-power service: a token-gated view of the live queue that accepts requests
-/// filed under a device's own token. Deliberately free of ASP.NET: the route file adapts
+/// filed under each guest's id. Deliberately free of ASP.NET: the route file adapts
 /// HTTP to it, so it is testable without a socket.
 /// </summary>
 public sealed class GuestService
@@ -33,10 +33,10 @@ public sealed class GuestService
     private readonly IConfiguration _config;
     private readonly TimeProvider _clock;
 
-    // Every read-modify-write below runs under this; HTTP requests arrive concurrently.
+    // Guards loading, saving and rotating the token; HTTP requests arrive concurrently.
     private readonly Lock _gate = new();
     // Separate from _gate: the allowance check and the queue mutation are one atomic
-    // spend, and holding the general gate across a Player procedure would couple the
+    // spend, and holding the general gate across a PlayerService call would couple the
     // two locks for the whole of Add's work.
     private readonly Lock _requestGate = new();
     /// <summary>
@@ -201,9 +201,9 @@ public sealed class GuestService
         NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == OperationalStatus.Up
                      && n.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel))
-            .Select(n => (IP: n.GetIPProperties(), n))
-            .OrderByDescending(x => x.IP.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
-            .SelectMany(x => x.IP.UnicastAddresses)
+            .Select(n => (Props: n.GetIPProperties(), n))
+            .OrderByDescending(x => x.Props.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
+            .SelectMany(x => x.Props.UnicastAddresses)
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork
                      && !a.Address.ToString().StartsWith("169.254.")) // link-local: useless to a phone, and sorts first
             .Select(a => a.Address.ToString())

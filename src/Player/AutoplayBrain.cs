@@ -105,12 +105,12 @@ public sealed class AutoplayBrain {
           play.PlayedUtc - previous.PlayedUtc <= SessionGap &&
           tileOf.TryGetValue(Key(previous.Source, previous.TrackId), out var from) &&
           tileOf.TryGetValue(key, out var to) && from != to) {
-        var one = WhoWeight(play.AddedBy) * Decay(now - play.PlayedUtc, FlowHalfLife);
-        brain.AddFlow(from, to, one);
+        var weight = WhoWeight(play.AddedBy) * Decay(now - play.PlayedUtc, FlowHalfLife);
+        brain.AddFlow(from, to, weight);
 
         // A transition is learned mostly the way round it happened; the
         // reverse direction counts at half the strength.
-        brain.AddFlow(to, from, one / 2);
+        brain.AddFlow(to, from, weight / 2);
       }
 
       // Set for autoplays too, so a requested song after an autoplay is not paired with the

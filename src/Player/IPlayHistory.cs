@@ -13,9 +13,7 @@ public sealed record PlayRecord(
     string? AddedBy,
     DateTimeOffset PlayedUtc);
 
-/// <summary>One skip event. <c>Source</c>/<c>TrackId</c> mirror the
-/// library_skip_state row keys (v1 <c>"plex"</c>, v2 album id, or
-/// <c>"cv:&lt;guid&gt;"</c>).</summary>
+/// <summary>One skip event, as stored in the play_skips table.</summary>
 public sealed record SkipRecord(
     string Source,
     string TrackId,
@@ -23,7 +21,7 @@ public sealed record SkipRecord(
     double Position,
     DateTimeOffset SkippedUtc);
 
-/// <summary>A raw history row (track_plays shape).</summary>
+/// <summary>A raw history row (play_history shape).</summary>
 public sealed record PlayRow(
     string Source,
     string TrackId,
@@ -31,12 +29,12 @@ public sealed record PlayRow(
     string? AddedBy,
     DateTimeOffset PlayedUtc);
 
-/// <summary>A per-track completed-play count from the v1
-/// library_track_stats table.</summary>
+/// <summary>A per-track completed-play count imported from v1
+/// (the play_counts_v1 table).</summary>
 public sealed record V1CountRow(string Source, string TrackId, int Plays);
 
-/// <summary>The autoplay scorer's read bundle; null members mean the
-/// corresponding table does not exist yet (players make the tables lazily).
+/// <summary>The autoplay scorer's read bundle; a null <c>V1Counts</c> means
+/// there are no v1 counts.
 /// <c>Plays</c> may be empty, but <c>V1Counts</c> may still carry the only
 /// signal a library has.</summary>
 public sealed record AutoplayData(
@@ -44,7 +42,7 @@ public sealed record AutoplayData(
     IReadOnlyList<SkipRecord> Skips,
     IReadOnlyList<V1CountRow>? V1Counts);
 
-/// <summary>Persists every play so chill mode can keep genre/artist affinity
+/// <summary>Persists every play so Smart Autoplay can keep genre/artist affinity
 /// across restarts. <c>RecordSkip</c> and <c>LoadAutoplayData</c> are
 /// optional so fakes keep compiling; the SQLite implementation honours
 /// both.</summary>
@@ -63,7 +61,7 @@ public interface IPlayHistory
     void RecordSkip(SkipRecord skip) { }
 
     /// <summary>Everything the autoplay scorer needs from persisted
-    /// history: v2 plays since <paramref name="since"/>, skips (all time),
+    /// history: v2 plays since <paramref name="since"/>, skips since the same point,
     /// and true v1 per-track counts.</summary>
     AutoplayData? LoadAutoplayData(DateTimeOffset since) => null;
 }

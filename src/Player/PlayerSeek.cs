@@ -1,11 +1,11 @@
 namespace TorreNex.Host.Player
 {
     /// <summary>
-    /// Represents a seek operation in the player, containing the ID, key, and position to seek to.
+    /// A seek for the output window to apply.
     /// </summary>
-    /// <param name="Id">The identifier of the seek target.</param>
-    /// <param name="Key">The key associated with the item being played.</param>
-    /// <param name="Position">The position to seek to.</param>
+    /// <param name="Id">Rises with every seek, so the output window can tell a new seek from one it already applied.</param>
+    /// <param name="Key">The queue entry key of the track the seek is for.</param>
+    /// <param name="Position">The position to seek to, in seconds.</param>
     public sealed record PlayerSeek(
         long Id,
         long Key,

@@ -16,8 +16,8 @@ public sealed class PlayerService
     /// over.</summary>
     public static readonly TimeSpan OutputTimeout = TimeSpan.FromSeconds(30);
 
-    /// <summary>"Played" in the analytics report. Thirty seconds, not thirty percent: a 20-second
-    /// jingle near 100% would count as popular and a six-minute epic at 95% as not.</summary>
+    /// <summary>How long a track must play before it is recorded in the play history; a track
+    /// shorter than twice this is recorded at half its length instead.</summary>
     public static readonly TimeSpan CountsAsPlayed = TimeSpan.FromSeconds(30);
 
     /// <summary>The autoplay brain is rebuilt after this long, or sooner when the catalog changes,
@@ -552,7 +552,7 @@ public sealed class PlayerService
         _current = entry;
         _playing = true;
         _position = _duration = 0;
-        _recent.AddFirst(entry.Track.Source + ":" + entry.Track.TrackId);
+        _recent.AddFirst(Key(entry.Track));
         while (_recent.Count > RecentLimit) _recent.RemoveLast();
     }
 
