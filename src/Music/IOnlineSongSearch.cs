@@ -2,7 +2,7 @@ using TorreNex.Host.Catalog;
 
 namespace TorreNex.Host.Music;
 
-/// <summary>Online-only search, with each result checked against the local library.</summary>
+/// <summary>Online-only song search.</summary>
 public interface IOnlineSongSearch
 {
     /// <summary>Searches the online catalogue for songs matching <paramref name="term"/>, returning one

@@ -96,7 +96,7 @@ public sealed partial class MusicProxy
         if (!ArtistNames.Same(ArtistNames.Lead(artist), ArtistNames.Lead(t.Artist))) return 0;
         // Key ignores case, punctuation and edition tags, e.g. "Rock & Roll (2014 Remaster)" and
         // "rock and roll" both key to "rockandroll".
-        if (Key(BaseTitle(name)) is var key && key != Key(BaseTitle(t.Title))) return 0;
+        if (Key(BaseTitle(name)) != Key(BaseTitle(t.Title))) return 0;
         foreach (var word in Versions)
             if (Contains(name, word) != Contains(t.Title, word) && !Contains(t.Album, word)) return 0;
 

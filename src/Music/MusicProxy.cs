@@ -96,7 +96,7 @@ public sealed partial class MusicProxy
         var url = "https://api.spotify.com/v1/" + path + Query(query, SpotifyQuery);
 
         // A cached answer spends none of the rate limit.
-        if (Cached(url) is { } cachedBoard) return Results.Content(cachedBoard, "application/json");
+        if (Cached(url) is { } cached) return Results.Content(cached, "application/json");
 
         // Checked after the cache so cached answers still work during a cooldown, and before any
         // token request so a cooldown costs nothing upstream.

@@ -30,16 +30,16 @@ public sealed class OnlineSongSearch : IOnlineSongSearch
     {
         // Stays null when Apple Music is off or the catalogue is unavailable, which sends the
         // search straight to Spotify.
-        System.Collections.Generic.IReadOnlyList<CatalogTrack> apple = null;
+        System.Collections.Generic.IReadOnlyList<CatalogTrack> appleSongs = null;
         if (_music.AppleAvailable && _apple.InUse)
         {
-            apple = await _music.SearchAppleSongsAsync(term, limit, ct);
+            appleSongs = await _music.SearchAppleSongsAsync(term, limit, ct);
         }
         // An empty Apple result counts as a miss too, so a search that finds nothing there still
         // gets a Spotify answer instead of an empty list.
-        if (apple != null && apple.Count > 0)
+        if (appleSongs != null && appleSongs.Count > 0)
         {
-            return apple;
+            return appleSongs;
         }
         return await _music.SearchSpotifySongsAsync(term, limit, ct);
     }

@@ -92,9 +92,9 @@ public sealed class SpotifyAuth
             // mid-write leaves the old file whole instead of a truncated one.
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_path));
             byte[] bytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(tokens), Entropy, DataProtectionScope.CurrentUser);
-            string text = _path + ".tmp";
-            System.IO.File.WriteAllBytes(text, bytes);
-            System.IO.File.Move(text, _path, true);
+            string tempPath = _path + ".tmp";
+            System.IO.File.WriteAllBytes(tempPath, bytes);
+            System.IO.File.Move(tempPath, _path, true);
         }
     }
 
@@ -188,8 +188,8 @@ public sealed class SpotifyAuth
             // Network failure works the same as a server error: an unexpired token is still used
             // and nothing is deleted.
             _log.LogWarning(ex, "Couldn't reach Spotify to refresh the sign-in.");
-            Tokens t2 = Current();
-            return t2 != null && t2.ExpiresAt > _clock.GetUtcNow() ? (t2.Access, t2.ExpiresAt) : null;
+            Tokens current = Current();
+            return current != null && current.ExpiresAt > _clock.GetUtcNow() ? (current.Access, current.ExpiresAt) : null;
         }
         finally
         {

@@ -19,8 +19,8 @@ public static class SpotifyEndpoints
         // exposed this way.
         app.MapGet("/api/spotify/status", (SpotifyAuth s) => new { connected = s.Connected }).LocalOrScreen();
         // Grant, inspect and revoke are machine-only.
-        RouteGroupBuilder routeGroupBuilder = app.MapGroup("/api/spotify").LocalOnly();
-        routeGroupBuilder.MapGet("/token", async (SpotifyAuth s, System.Threading.CancellationToken ct) =>
+        RouteGroupBuilder api = app.MapGroup("/api/spotify").LocalOnly();
+        api.MapGet("/token", async (SpotifyAuth s, System.Threading.CancellationToken ct) =>
         {
             // 403 is kept separate from 404 so the panel can tell "sign in to torreNex" apart from
             // "sign in to Spotify".
@@ -31,8 +31,8 @@ public static class SpotifyEndpoints
                     error = "Sign in to torreNex (Settings) to play music."
                 }, statusCode: 403);
             }
-            (string Token, System.DateTimeOffset ExpiresAt)? obj = await s.GetAccessTokenAsync(ct);
-            if (!obj.HasValue)
+            (string Token, System.DateTimeOffset ExpiresAt)? access = await s.GetAccessTokenAsync(ct);
+            if (!access.HasValue)
             {
                 return Results.NotFound(new
                 {
@@ -41,11 +41,11 @@ public static class SpotifyEndpoints
             }
             return Results.Ok(new
             {
-                token = obj.Value.Token,
-                expiresAt = obj.Value.ExpiresAt
+                token = access.Value.Token,
+                expiresAt = access.Value.ExpiresAt
             });
         });
-        routeGroupBuilder.MapPut("/token", (TokenRequest r, SpotifyAuth s) =>
+        api.MapPut("/token", (TokenRequest r, SpotifyAuth s) =>
         {
             // Both tokens are capped at 2000 characters so the stored file stays bounded; a
             // missing access token is refused, while a missing refresh token is allowed.
@@ -61,7 +61,7 @@ public static class SpotifyEndpoints
             s.Save(r.AccessToken, string.IsNullOrWhiteSpace(r.RefreshToken) ? null : r.RefreshToken, r.ExpiresIn);
             return Results.NoContent();
         });
-        routeGroupBuilder.MapDelete("/token", (SpotifyAuth s) =>
+        api.MapDelete("/token", (SpotifyAuth s) =>
         {
             s.Disconnect();
             return Results.NoContent();

@@ -82,11 +82,11 @@ public sealed class VoiceActions(PlayerService player, CatalogStore store, IOnli
         // The library's own songs answer for themselves.
         if (type is "song" || anyType)
         {
-            string[] words = artist == null ? [] : LibrarySearch.QueryWords(artist);
+            string[] artistWords = artist == null ? [] : LibrarySearch.QueryWords(artist);
             // 12 is the song score needed to count as a library match; a spoken artist narrows the
             // hits, and any one of its words matching the track's or the artist's name is enough.
             var hit = hits.Tracks.FirstOrDefault(t => t.Score >= 12 &&
-                (words.Length == 0 || LibrarySearch.MatchesAll(words, matchAnyWord: true, [t.Track.Artist, t.Artist.Name])));
+                (artistWords.Length == 0 || LibrarySearch.MatchesAll(artistWords, matchAnyWord: true, [t.Track.Artist, t.Artist.Name])));
             if (hit != null) return PlayTrack(hit.Track, ToPlayerArtist(hit.Artist), queue);
         }
 
@@ -188,7 +188,7 @@ public sealed class VoiceActions(PlayerService player, CatalogStore store, IOnli
         // Checked on the normalized query, so "Top 100", "top hundred" and the like all reach the
         // chart playlist with id -1.
         if (q.StartsWith("top ") && (q.Contains("100") || q.Contains("hundred")))
-            return playlists.FirstOrDefault(p => p.Id == -1);
+            return playlists.FirstOrDefault(p => p.Id == CatalogStore.TopPlaylistId);
 
         var words = LibrarySearch.QueryWords(StripPlaylistWord(query));
         return playlists

@@ -71,6 +71,6 @@ public static class VoiceEndpoints
 
     public sealed record VoiceRequest(bool On);
 
-    /// <summary>One of the action kinds (action.play, volume.set, …) and its JSON arguments — the same shape the server sends to the jukebox.</summary>
+    /// <summary>One of the action kinds (play, volume, …) and its JSON arguments — the same shape the server sends to the jukebox.</summary>
     public sealed record TestRequest(string? Kind, JsonElement? Args);
 }

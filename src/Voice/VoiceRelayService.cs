@@ -81,7 +81,7 @@ public sealed class VoiceRelayService(
         }
 
         // Cuts short any pending long-poll or pause so the loop re-reads Wanted at once instead of
-        // after up to 30 seconds.
+        // after its current wait.
         Wake();
         return null;
     }
